@@ -1,0 +1,7 @@
+namespace ResellerMailLib
+{
+    public class Product
+    {
+        public string pd_title = "Reseller Mailer";
+    }
+}
