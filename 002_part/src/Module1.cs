@@ -305,8 +305,8 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Visits every item below currentItem depth first. The counter is passed down unchanged and is
-    /// never written here.
+    /// Visits every item below currentItem depth first and adds one to the counter for each checked
+    /// item.
     /// </summary>
     internal unsafe static void CountSelectedFolders(CFolderTreeCtrl1* tree, _TREEITEM* currentItem, uint* numSelectedFolder)
     {
@@ -315,6 +315,10 @@ internal partial class Module1
         {
             do
             {
+                if (GetCheck(tree, child) == 1)
+                {
+                    *numSelectedFolder = *numSelectedFolder + 1;
+                }
                 CountSelectedFolders(tree, child, numSelectedFolder);
                 child = (_TREEITEM*)SendMessageW(*(HWND__**)((byte*)tree + 32), 4362u, 1u, (int)child);
             }
