@@ -139,7 +139,7 @@ internal partial class Module1
     internal static unsafe void fsg(CStringArray* array, int newSize, int growBy)
     {
         ATL.ak* data = *(ATL.ak**)((byte*)array + 4);
-        for (int i = newSize; i < *(int*)((byte*)array + 8); i++) fpd(data + i);
+        for (int i = newSize; i < *(int*)((byte*)array + 8); i++) fpd((ATL.ak*)((byte*)data + i * 4));
         SetArraySize(array, newSize, growBy, 4);
     }
 
