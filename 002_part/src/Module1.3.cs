@@ -697,7 +697,7 @@ internal partial class Module1
 
     internal static unsafe int InvokeProgram(ATL.ic* _this, uint n)
     {
-        return InvokeProgram(_this, n);
+        return InvokeProgram(_this, (void*)n);
     }
     internal static unsafe ATL.ic.MatchGroup* GetMatchGroups(ATL.ih* f)
     {    

@@ -3,7 +3,8 @@
 // with data at 4, size at 8, capacity at 12, grow-by at 16; a CString is a pointer to its UTF-16
 // text; a std::string (az) or std::wstring (bb) takes 28 bytes: inline buffer or pointer at 4,
 // length at 20, capacity at 24. A CArchive stand-in reads and writes between the buffer pointers at
-// offsets 0 and 4, with its mode at 24 (1 = loading).
+// offsets 0 and 4, with its mode at 24 (1 = loading). The ATL regex match context (ic) keeps its
+// stack at 4.
 using System;
 using System.Text;
 
@@ -169,6 +170,21 @@ internal partial class Module1
 
     internal static unsafe void fgq(int elements, uint count) => Clear((byte*)elements, count * 4);
     internal static unsafe void fgs(int elements, uint count) => Clear((byte*)elements, count * 8);
+
+    // The regex match context's stack: entries at 4, count at 8, capacity at 12. Pushes one entry.
+    internal static unsafe int InvokeProgram(ATL.ic* context, void* entry)
+    {
+        int* stack = (int*)((byte*)context + 4);
+        if (stack[1] == stack[2])
+        {
+            void* grown = _recalloc((void*)stack[0], (uint)(stack[2] * 2 + 8), 4u);
+            if (grown == null) return 0;
+            stack[0] = (int)grown;
+            stack[2] = stack[2] * 2 + 8;
+        }
+        ((void**)stack[0])[stack[1]++] = entry;
+        return 1;
+    }
 
     internal static unsafe void fnr(int buffer) => free((uint)buffer);
 
