@@ -46,7 +46,7 @@ internal partial class Module1
 
     internal static unsafe int foj(CWnd* window, char* text, char* caption, uint type)
     {
-        return MessageBoxW(window == null ? null : *(HWND__**)((byte*)window + 32), text, caption, type);
+        return MessageBoxW(GetSafeHwnd(window), text, caption, type);
     }
 
     // Tree control: items are kept by the window at the control's handle.
