@@ -58,6 +58,7 @@ internal partial class Module1
 
     internal unsafe static void DestroyBrowseFile(browsefile* dialog)
     {
+        fox((CDialog*)dialog);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]

@@ -115,7 +115,6 @@ namespace EDBExport.Tests
             Module1.DestroyExplorer((CExplorer1*)tree);
             Assert.Equal(0, Module1.IsWindow(hwnd));
             Module1.DestroyBrowseFile(browse);
-            Module1.DestroyAboutDlg((CAboutDlg*)browse);
             Assert.True(Module1.GetSafeHwnd((CWnd*)browse) == null);
             HWND__* main = Module1.GetSafeHwnd((CWnd*)dialog);
             Module1.ForwardToDialogHandler(dialog);

@@ -22,6 +22,15 @@ namespace EDBExport.Tests
             Assert.Equal(-1, Module1.OpenDatabaseFile(null, handle, Memory.Text(notDatabase), &error));
             File.Delete(notDatabase);
             Assert.Equal(-1, Module1.CloseDatabaseFile(null, handle, &error));
+            string database = Path.Combine(Path.GetTempPath(), "Postfächer.edb");
+            byte[] bytes = EmptyDatabase();
+            File.WriteAllBytes(database, bytes);
+            Assert.Equal(1, Module1.OpenDatabaseFile(null, handle, Memory.Text(database), &error));
+            Assert.Equal(0, Module1.CloseDatabaseFile(null, handle, &error));
+            bytes[8] ^= 1;
+            File.WriteAllBytes(database, bytes);
+            Assert.Equal(-1, Module1.OpenDatabaseFile(null, handle, Memory.Text(database), &error));
+            File.Delete(database);
             Assert.Equal(-1, Module1.OpenDatabaseFile(null, null, Memory.Text("x.edb"), &error));
             Assert.Equal(-1, Module1.CloseDatabaseFile(null, null, &error));
 
@@ -30,6 +39,29 @@ namespace EDBExport.Tests
             Assert.Equal(1, Module1.FreeValueBuffers(null));
             Assert.True(Module1.value_string == null && Module1.binary_data == null);
             Assert.Equal(1, Module1.FreeValueBuffers(null));
+        }
+
+        // An empty ESE database: two file headers, then empty root leaf pages 1, 4 and 24.
+        private static byte[] EmptyDatabase()
+        {
+            byte[] bytes = new byte[26 * 4096];
+            Action<int, int> put = (offset, value) => BitConverter.GetBytes(value).CopyTo(bytes, offset);
+            foreach (int header in new[] { 0, 4096 })
+            {
+                put(header + 4, unchecked((int)0x89ABCDEF)); put(header + 8, 0x620); put(header + 52, 3);
+                put(header + 232, 9); put(header + 236, 4096);
+                int checksum = unchecked((int)0x89ABCDEF);
+                for (int offset = 4; offset <= 664; offset += 4) checksum ^= BitConverter.ToInt32(bytes, header + offset);
+                put(header, checksum);
+            }
+            int[] pages = { 1, 4, 24 };
+            for (int i = 0; i < 3; i++)
+            {
+                int page = (pages[i] + 1) * 4096;
+                put(page + 24, i + 1); put(page + 28, 4036); put(page + 32, 0x10010); put(page + 36, 3);
+                put(page + 40, 1); put(page + 44, 1); put(page + 4092, 16);
+            }
+            return bytes;
         }
 
         [Fact]
@@ -78,6 +110,8 @@ namespace EDBExport.Tests
             Module1.DestroyAnsiString(converter);
             Module1.ConstructAnsiString(converter, null);
             Assert.True(Module1.GetAnsiString(converter) == null);
+            COMException error = Assert.Throws<COMException>(() => Module1.ConstructAnsiString(converter, Memory.Text("abc"), 12345));
+            Assert.Equal(unchecked((int)0x80070057), error.ErrorCode);
 
             sbyte* buffer = (sbyte*)converter + 4;
             sbyte** pointer = &buffer;

@@ -192,7 +192,16 @@ internal partial class Module1
 
     internal static unsafe int WideCharToMultiByte(uint codePage, uint flags, char* source, int chars, int target, int targetSize, int defaultChar, int usedDefault)
     {
-        Encoding encoding = codePage <= 3 ? Encoding.Default : Encoding.GetEncoding((int)codePage);
+        Encoding encoding;
+        try
+        {
+            encoding = codePage <= 3 ? Encoding.Default : Encoding.GetEncoding((int)codePage);
+        }
+        catch (Exception e) when (e is NotSupportedException || e is ArgumentException)
+        {
+            lastError = 87;
+            return 0;
+        }
         int size = encoding.GetByteCount(source, chars);
         if (targetSize == 0) return size;
         if (size > targetSize)
