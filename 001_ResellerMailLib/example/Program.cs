@@ -23,6 +23,7 @@ internal static class Program
             dialog.ShowDialog();
             cancelled = dialog.CancelProcess;
             account = dialog.ExchangeServiceConnection;
+            dialog.Dispose();
         }
         else
         {
@@ -31,6 +32,7 @@ internal static class Program
             dialog.ShowDialog();
             cancelled = dialog.CancelProcess;
             account = dialog.ExchangeServiceConnection;
+            dialog.Dispose();
         }
         Console.WriteLine("CancelProcess: " + cancelled);
         if (account != null)
