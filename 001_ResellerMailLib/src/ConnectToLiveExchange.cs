@@ -240,6 +240,7 @@ namespace ResellerMailLib
 			label4.Text = "Password";
 			txtPassword.Location = new Point(140, 164);
 			txtPassword.Name = "txtPassword";
+			txtPassword.PasswordChar = '*';
 			txtPassword.Size = new Size(254, 20);
 			txtPassword.TabIndex = 20;
 			btnSubmit.Image = (Image)resources.GetObject("btnSubmit.Image");
@@ -310,12 +311,14 @@ namespace ResellerMailLib
 			MyError = "";
 			ThreadStart start = StartExchangeConnection;
 			Thread thread = new Thread(start);
+			btnSubmit.Enabled = false;
 			thread.Start();
 			while (thread.IsAlive)
 			{
 				Application.DoEvents();
 				Thread.Sleep(100);
 			}
+			btnSubmit.Enabled = true;
 		}
 
 		private bool TestCon(string ConnectURL, string ConnectUN, string ConnectPassword)

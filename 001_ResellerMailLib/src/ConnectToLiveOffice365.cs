@@ -94,12 +94,14 @@ namespace ResellerMailLib
             this.testConnectionResult = false;
             this.strErrorMessage = "";
             Thread thread = new Thread(new ThreadStart(this.Service_test));
+            this.btnConnect.Enabled = false;
             thread.Start();
             while (thread.IsAlive)
             {
                 System.Windows.Forms.Application.DoEvents();
                 Thread.Sleep(100);
             }
+            this.btnConnect.Enabled = true;
         }
 
         private bool DiscoverEndpoints(string strEmailAddress, string strPassword, string strIP)
@@ -164,27 +166,27 @@ namespace ResellerMailLib
             Microsoft.Exchange.WebServices.Data.ExchangeVersion version = Microsoft.Exchange.WebServices.Data.ExchangeVersion.Exchange2007_SP1;
             if (strversion == "Exchange2010")
             {
-                version = Microsoft.Exchange.WebServices.Data.ExchangeVersion.Exchange2007_SP1;
+                version = Microsoft.Exchange.WebServices.Data.ExchangeVersion.Exchange2010;
                 return version;
             }
             if (strversion == "Exchange2010_SP1")
             {
-                version = Microsoft.Exchange.WebServices.Data.ExchangeVersion.Exchange2010;
+                version = Microsoft.Exchange.WebServices.Data.ExchangeVersion.Exchange2010_SP1;
                 return version;
             }
             if (strversion == "Exchange2010_SP2")
             {
-                version = Microsoft.Exchange.WebServices.Data.ExchangeVersion.Exchange2010_SP1;
+                version = Microsoft.Exchange.WebServices.Data.ExchangeVersion.Exchange2010_SP2;
                 return version;
             }
             if (strversion == "Exchange2013")
             {
-                version = Microsoft.Exchange.WebServices.Data.ExchangeVersion.Exchange2010_SP2;
+                version = Microsoft.Exchange.WebServices.Data.ExchangeVersion.Exchange2013;
                 return version;
             }
             if (strversion == "Exchange2013_SP1")
             {
-                version = Microsoft.Exchange.WebServices.Data.ExchangeVersion.Exchange2013;
+                version = Microsoft.Exchange.WebServices.Data.ExchangeVersion.Exchange2013_SP1;
                 return version;
             }
             if (strversion == "Exchange2015")
@@ -488,6 +490,7 @@ namespace ResellerMailLib
             // 
             this.txtPassword.Location = new System.Drawing.Point(149, 106);
             this.txtPassword.Name = "txtPassword";
+            this.txtPassword.PasswordChar = '*';
             this.txtPassword.Size = new System.Drawing.Size(254, 20);
             this.txtPassword.TabIndex = 20;
             // 

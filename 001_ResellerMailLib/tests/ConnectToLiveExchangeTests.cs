@@ -16,6 +16,7 @@ namespace ResellerMailLib.Tests
         public void GoodInputConnectsAndHandsBackTheAccount()
         {
             ConnectToLiveExchange dialog = Dialog();
+            Assert.Equal('*', ((System.Windows.Forms.TextBox)dialog.Controls["txtPassword"]).PasswordChar);
             DialogRun run = DialogDriver.Click(dialog, "btnSubmit", "txtIPAddress", DialogDriver.Server, "cmbVersion", "Exchange 2010",
                 "txtUserName", "user@contoso.com", "txtPassword", "Secret1");
             Assert.Empty(run.Messages);

@@ -20,6 +20,7 @@ namespace ResellerMailLib.Tests
         public void OnlineGoodInputConnectsToTheFixedEndpoint()
         {
             ConnectToLiveOffice365 dialog = Dialog(Online);
+            Assert.Equal('*', ((TextBox)dialog.Controls["txtPassword"]).PasswordChar);
             DialogRun run = DialogDriver.Click(dialog, "btnConnect", "txtUserName", "user@contoso.com", "txtPassword", "Secret1");
             Assert.Empty(run.Messages);
             Assert.False(run.StayedOpen);
@@ -71,7 +72,7 @@ namespace ResellerMailLib.Tests
             Assert.Equal(OnPremise, account.accountType);
             Assert.Equal(DialogDriver.Server, account.ipaddress);
             Assert.Equal("https://localhost:8443/ews/exchange.asmx", account.exservices.Url.ToString());
-            Assert.Equal(ExchangeVersion.Exchange2010_SP2, account.exservices.RequestedServerVersion);
+            Assert.Equal(ExchangeVersion.Exchange2013, account.exservices.RequestedServerVersion);
         }
 
         [Theory]
