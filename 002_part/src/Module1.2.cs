@@ -217,13 +217,14 @@ internal partial class Module1
 
   /// <summary>
   /// Counts '.' (46) and '@' (64) characters and returns 1 only when there are two or more; it
-  /// returns 0 for null or empty input. The result of malloc is discarded.
+  /// returns 0 for null or empty input. The block from malloc is freed once the string is counted.
   /// </summary>
   internal static unsafe int HasSeveralAddressSeparators(CEDBExportDlg* dialog, char* str)
   {
     int length;
     int separators;
     ushort current;
+    void* buffer;
 
     separators = 0;
     if (str != null)
@@ -231,7 +232,7 @@ internal partial class Module1
       length = lstrlenW(str);
       if (length > 0)
       {
-        malloc((uint)length);
+        buffer = malloc((uint)length);
         do
         {
           current = *(ushort*)str;
@@ -243,6 +244,7 @@ internal partial class Module1
           length = length - 1;
         }
         while (length > 0);
+        free(buffer);
         if (separators > 1)
         {
           return 1;

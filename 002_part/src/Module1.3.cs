@@ -281,6 +281,7 @@ internal partial class Module1
             case 1252:
             case 1253:
             case 1254:
+            case 1255:
             case 1256:
             case 1257:
             case 1258:

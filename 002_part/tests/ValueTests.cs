@@ -68,6 +68,8 @@ namespace EDBExport.Tests
             Assert.Equal(1, Module1.libfvalue_value_set_codepage(value, 1252, null));
             Assert.Equal(-1, Module1.libfvalue_value_set_codepage(value, 437, null));
             Assert.Equal(1252, value[9]);
+            Assert.Equal(1, Module1.libfvalue_value_set_codepage(value, 1255, null));
+            Assert.Equal(1255, value[9]);
             int entries;
             Assert.Equal(1, Module1.libfvalue_value_get_number_of_value_entries(value, &entries, null));
             Assert.Equal(1, entries);
