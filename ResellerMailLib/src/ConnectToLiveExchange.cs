@@ -17,7 +17,7 @@ namespace ResellerMailLib
 
 		private Label label8;
 
-		private Label label7;
+		private Label lblVersion;
 
 		private Label label2;
 
@@ -25,7 +25,7 @@ namespace ResellerMailLib
 
 		private TextBox txtIPAddress;
 
-		private Label lblVersion;
+		private Label lblIPAddress;
 
 		private Label label3;
 
@@ -41,11 +41,11 @@ namespace ResellerMailLib
 
 		private string MyError;
 
-		private string URL;
+		private string Account;
 
-		private string UserName;
+		private string Password;
 
-		private string pwd;
+		private string Version;
 
 		private string ip;
 
@@ -153,11 +153,11 @@ namespace ResellerMailLib
 			ComponentResourceManager resources = new ComponentResourceManager(typeof(ConnectToLiveExchange));
 			label5 = new Label();
 			label8 = new Label();
-			label7 = new Label();
+			lblVersion = new Label();
 			label2 = new Label();
 			cmbVersion = new ComboBox();
 			txtIPAddress = new TextBox();
-			lblVersion = new Label();
+			lblIPAddress = new Label();
 			label3 = new Label();
 			txtUserName = new TextBox();
 			label4 = new Label();
@@ -185,12 +185,12 @@ namespace ResellerMailLib
 			label8.Size = new Size(130, 25);
 			label8.TabIndex = 26;
 			label8.Text = "Mailbox Name :";
-			label7.AutoSize = true;
-			label7.Location = new Point(20, 112);
-			label7.Name = "label7";
-			label7.Size = new Size(93, 13);
-			label7.TabIndex = 25;
-			label7.Text = "Exchange Version";
+			lblVersion.AutoSize = true;
+			lblVersion.Location = new Point(20, 112);
+			lblVersion.Name = "lblVersion";
+			lblVersion.Size = new Size(93, 13);
+			lblVersion.TabIndex = 25;
+			lblVersion.Text = "Exchange Version";
 			label2.AutoSize = true;
 			label2.Location = new Point(324, 47);
 			label2.Name = "label2";
@@ -216,12 +216,12 @@ namespace ResellerMailLib
 			txtIPAddress.Name = "txtIPAddress";
 			txtIPAddress.Size = new Size(254, 20);
 			txtIPAddress.TabIndex = 23;
-			lblVersion.AutoSize = true;
-			lblVersion.Location = new Point(20, 82);
-			lblVersion.Name = "lblVersion";
-			lblVersion.Size = new Size(98, 13);
-			lblVersion.TabIndex = 22;
-			lblVersion.Text = "Server IP Address";
+			lblIPAddress.AutoSize = true;
+			lblIPAddress.Location = new Point(20, 82);
+			lblIPAddress.Name = "lblIPAddress";
+			lblIPAddress.Size = new Size(98, 13);
+			lblIPAddress.TabIndex = 22;
+			lblIPAddress.Text = "Server IP Address";
 			label3.AutoSize = true;
 			label3.Location = new Point(20, 138);
 			label3.Name = "label3";
@@ -270,11 +270,11 @@ namespace ResellerMailLib
 			ClientSize = new Size(426, 244);
 			Controls.Add(label5);
 			Controls.Add(label8);
-			Controls.Add(label7);
+			Controls.Add(lblVersion);
 			Controls.Add(label2);
 			Controls.Add(cmbVersion);
 			Controls.Add(txtIPAddress);
-			Controls.Add(lblVersion);
+			Controls.Add(lblIPAddress);
 			Controls.Add(label3);
 			Controls.Add(txtUserName);
 			Controls.Add(label4);
@@ -284,7 +284,7 @@ namespace ResellerMailLib
 			Icon = (Icon)resources.GetObject("$this.Icon");
 			Name = "ConnectToLiveExchange";
 			Text = "Exchange Account";
-			Load += ConnectToOffice365Exchange_Load;
+			Load += ConnectToLiveExchange_Load;
 			ResumeLayout(false);
 			PerformLayout();
 		}
@@ -293,24 +293,23 @@ namespace ResellerMailLib
 		{
 			InitializeComponent();
 			MyError = "";
-			URL = "";
-			UserName = "";
-			pwd = "";
+			Account = "";
+			Password = "";
+			Version = "";
 			ip = "";
 			username = "";
 			exservices = new ExchangeService();
 		}
 
-		private void TEST_EXCHANGE_CONNECTION(string webNetUserName, string webNetUserPassword, string lblVersion, string webNetLastName)
+		private void TEST_EXCHANGE_CONNECTION(string account, string password, string version, string ipAddress)
 		{
-			URL = webNetUserName;
-			UserName = webNetUserPassword;
-			pwd = lblVersion;
-			ip = webNetLastName;
+			Account = account;
+			Password = password;
+			Version = version;
+			ip = ipAddress;
 			TaskFinish = false;
 			MyError = "";
-			ThreadStart start = StartExchangeConnection;
-			Thread thread = new Thread(start);
+			Thread thread = new Thread(StartExchangeConnection);
 			btnSubmit.Enabled = false;
 			thread.Start();
 			while (thread.IsAlive)
@@ -321,7 +320,7 @@ namespace ResellerMailLib
 			btnSubmit.Enabled = true;
 		}
 
-		private bool TestCon(string ConnectURL, string ConnectUN, string ConnectPassword)
+		private bool TestCon(string ConnectAccount, string ConnectPassword, string ConnectAddress)
 		{
 			TaskFinish = false;
 			try
@@ -329,13 +328,13 @@ namespace ResellerMailLib
 				if (SERVER == "EXCHANGE_ONLINE")
 				{
 					exservices = new ExchangeService();
-					((ExchangeServiceBase)exservices).Credentials = new WebCredentials(ConnectURL, ConnectUN);
+					exservices.Credentials = new WebCredentials(ConnectAccount, ConnectPassword);
 					exservices.Url = new Uri("https://outlook.office365.com/EWS/Exchange.asmx");
-					Mailbox mailbox = new Mailbox(ConnectURL);
+					new Mailbox(ConnectAccount);
 					try
 					{
 						FolderView folderView = new FolderView(int.MaxValue);
-						FindFoldersResults findFoldersResults = exservices.FindFolders(WellKnownFolderName.MsgFolderRoot, folderView);
+						exservices.FindFolders(WellKnownFolderName.MsgFolderRoot, folderView);
 						TaskFinish = true;
 					}
 					catch (Exception ex)
@@ -346,16 +345,16 @@ namespace ResellerMailLib
 				}
 				if (SERVER == "EXCHANGE_SERVER")
 				{
-					ExchangeVersion exchangeversion = VersionLooopUp(pwd);
+					ExchangeVersion exchangeversion = VersionLookUp(Version);
 					exservices = new ExchangeService(exchangeversion);
-					((ExchangeServiceBase)exservices).UseDefaultCredentials = false;
-					((ExchangeServiceBase)exservices).Credentials = new WebCredentials(ConnectURL, ConnectUN);
-					exservices.Url = new Uri("https://" + ConnectPassword + "/EWS/Exchange.asmx");
-					Mailbox mailbox = new Mailbox(ConnectURL);
+					exservices.UseDefaultCredentials = false;
+					exservices.Credentials = new WebCredentials(ConnectAccount, ConnectPassword);
+					exservices.Url = new Uri("https://" + ConnectAddress + "/EWS/Exchange.asmx");
+					new Mailbox(ConnectAccount);
 					try
 					{
 						FolderView folderView = new FolderView(int.MaxValue);
-						FindFoldersResults findFoldersResults = exservices.FindFolders(WellKnownFolderName.MsgFolderRoot, folderView);
+						exservices.FindFolders(WellKnownFolderName.MsgFolderRoot, folderView);
 						TaskFinish = true;
 					}
 					catch (Exception ex)
@@ -373,7 +372,7 @@ namespace ResellerMailLib
 			return TaskFinish;
 		}
 
-		private static ExchangeVersion VersionLooopUp(string VersionString)
+		private static ExchangeVersion VersionLookUp(string VersionString)
 		{
 			ExchangeVersion result = ExchangeVersion.Exchange2007_SP1;
 			if (VersionString == "Exchange 2007")
@@ -412,7 +411,7 @@ namespace ResellerMailLib
 			try
 			{
 				exservices = null;
-				TaskFinish = TestCon(URL, UserName, ip);
+				TaskFinish = TestCon(Account, Password, ip);
 				if (!TaskFinish)
 				{
 					MyError = "Unable to connect to the mail server.";
@@ -505,14 +504,14 @@ namespace ResellerMailLib
 				{
 					try
 					{
-						officeExchangeAccount officeExchangeAccount3 = new officeExchangeAccount();
-						officeExchangeAccount3.exservices = exservices;
-						officeExchangeAccount3.accountType = "EXCHANGE_SERVER";
-						officeExchangeAccount3.MailBoxName = MailBoxName;
-						officeExchangeAccount3.username = txtUserName.Text;
-						officeExchangeAccount3.password = txtPassword.Text;
-						officeExchangeAccount3.ipaddress = txtIPAddress.Text;
-						ExchangeServiceConnection = officeExchangeAccount3;
+						officeExchangeAccount officeExchangeAccount = new officeExchangeAccount();
+						officeExchangeAccount.exservices = exservices;
+						officeExchangeAccount.accountType = "EXCHANGE_SERVER";
+						officeExchangeAccount.MailBoxName = MailBoxName;
+						officeExchangeAccount.username = txtUserName.Text;
+						officeExchangeAccount.password = txtPassword.Text;
+						officeExchangeAccount.ipaddress = txtIPAddress.Text;
+						ExchangeServiceConnection = officeExchangeAccount;
 						Return_exservices = exservices;
 						CancelProcess = false;
 						Close();
@@ -534,23 +533,23 @@ namespace ResellerMailLib
 			Close();
 		}
 
-		private void ConnectToOffice365Exchange_Load(object sender, EventArgs e)
+		private void ConnectToLiveExchange_Load(object sender, EventArgs e)
 		{
 			label5.Text = MailBoxName;
 			SERVER = "EXCHANGE_SERVER";
 			if (SERVER == "EXCHANGE_SERVER")
 			{
 				txtIPAddress.Visible = true;
+				lblIPAddress.Visible = true;
 				lblVersion.Visible = true;
-				label7.Visible = true;
 				cmbVersion.Visible = true;
 				Text = "Exchange Account";
 			}
 			else
 			{
 				txtIPAddress.Visible = false;
+				lblIPAddress.Visible = false;
 				lblVersion.Visible = false;
-				label7.Visible = false;
 				cmbVersion.Visible = false;
 				Text = "Office 365 Account";
 			}

@@ -31,8 +31,8 @@ namespace ResellerMailLib
         private TextBox txtPassword;
         private Button btnConnect;
         private Button btnCancel;
-        private Product pd2;
-        private bool returncancelmsg;
+        private Product product;
+        private bool cancelProcess;
         private string strSERVER;
         private string strMailBoxName;
         private officeExchangeAccount _officeExchangeAccount;
@@ -40,14 +40,14 @@ namespace ResellerMailLib
 
         public Product pd
         {
-            get { return this.pd2; }
-            set { this.pd2 = value; }
+            get { return this.product; }
+            set { this.product = value; }
         }
 
         public bool CancelProcess
         {
-            get { return this.returncancelmsg; }
-            set { this.returncancelmsg = value; }
+            get { return this.cancelProcess; }
+            set { this.cancelProcess = value; }
         }
 
         public string SERVER
@@ -117,7 +117,7 @@ namespace ResellerMailLib
                     new Mailbox(strEmailAddress);
                     try
                     {
-                        FolderView view = new FolderView(0x7fffffff);
+                        FolderView view = new FolderView(int.MaxValue);
                         this.exservices.FindFolders(WellKnownFolderName.MsgFolderRoot, view);
                         this.testConnectionResult = true;
                     }
@@ -139,7 +139,7 @@ namespace ResellerMailLib
                     new Mailbox(strEmailAddress);
                     try
                     {
-                        FolderView view = new FolderView(0x7fffffff);
+                        FolderView view = new FolderView(int.MaxValue);
                         this.exservices.FindFolders(WellKnownFolderName.MsgFolderRoot, view);
                         this.testConnectionResult = true;
                     }
@@ -161,40 +161,40 @@ namespace ResellerMailLib
             return this.testConnectionResult;
         }
 
-        private static Microsoft.Exchange.WebServices.Data.ExchangeVersion getVersion(string strversion)
+        private static ExchangeVersion getVersion(string strversion)
         {
-            Microsoft.Exchange.WebServices.Data.ExchangeVersion version = Microsoft.Exchange.WebServices.Data.ExchangeVersion.Exchange2007_SP1;
+            ExchangeVersion version = ExchangeVersion.Exchange2007_SP1;
             if (strversion == "Exchange2010")
             {
-                version = Microsoft.Exchange.WebServices.Data.ExchangeVersion.Exchange2010;
+                version = ExchangeVersion.Exchange2010;
                 return version;
             }
             if (strversion == "Exchange2010_SP1")
             {
-                version = Microsoft.Exchange.WebServices.Data.ExchangeVersion.Exchange2010_SP1;
+                version = ExchangeVersion.Exchange2010_SP1;
                 return version;
             }
             if (strversion == "Exchange2010_SP2")
             {
-                version = Microsoft.Exchange.WebServices.Data.ExchangeVersion.Exchange2010_SP2;
+                version = ExchangeVersion.Exchange2010_SP2;
                 return version;
             }
             if (strversion == "Exchange2013")
             {
-                version = Microsoft.Exchange.WebServices.Data.ExchangeVersion.Exchange2013;
+                version = ExchangeVersion.Exchange2013;
                 return version;
             }
             if (strversion == "Exchange2013_SP1")
             {
-                version = Microsoft.Exchange.WebServices.Data.ExchangeVersion.Exchange2013_SP1;
+                version = ExchangeVersion.Exchange2013_SP1;
                 return version;
             }
             if (strversion == "Exchange2015")
             {
-                version = Microsoft.Exchange.WebServices.Data.ExchangeVersion.Exchange2013_SP1;
+                version = ExchangeVersion.Exchange2013_SP1;
                 return version;
             }
-            version = Microsoft.Exchange.WebServices.Data.ExchangeVersion.Exchange2010_SP1;
+            version = ExchangeVersion.Exchange2010_SP1;
             return version;
         }
 
@@ -254,13 +254,13 @@ namespace ResellerMailLib
                     this.lblStatus.Text = Messages.CONNECTED;
                     try
                     {
-                        officeExchangeAccount woa = new officeExchangeAccount();
-                        woa.exservices = this.exservices;
-                        woa.accountType = "Microsoft Live Office365";
-                        woa.MailBoxName = this.MailBoxName;
-                        woa.username = this.txtUserName.Text;
-                        woa.password = this.txtPassword.Text;
-                        this.ExchangeServiceConnection = woa;
+                        officeExchangeAccount account = new officeExchangeAccount();
+                        account.exservices = this.exservices;
+                        account.accountType = "Microsoft Live Office365";
+                        account.MailBoxName = this.MailBoxName;
+                        account.username = this.txtUserName.Text;
+                        account.password = this.txtPassword.Text;
+                        this.ExchangeServiceConnection = account;
                         this.Return_exservices = this.exservices;
                         this.CancelProcess = false;
                         this.Close();
@@ -308,14 +308,14 @@ namespace ResellerMailLib
                 {
                     try
                     {
-                        officeExchangeAccount woa = new officeExchangeAccount();
-                        woa.exservices = this.exservices;
-                        woa.accountType = "On Premise Exchange Server 2010";
-                        woa.MailBoxName = this.MailBoxName;
-                        woa.username = this.txtUserName.Text;
-                        woa.password = this.txtPassword.Text;
-                        woa.ipaddress = this.txtIPAddress.Text;
-                        this.ExchangeServiceConnection = woa;
+                        officeExchangeAccount account = new officeExchangeAccount();
+                        account.exservices = this.exservices;
+                        account.accountType = "On Premise Exchange Server 2010";
+                        account.MailBoxName = this.MailBoxName;
+                        account.username = this.txtUserName.Text;
+                        account.password = this.txtPassword.Text;
+                        account.ipaddress = this.txtIPAddress.Text;
+                        this.ExchangeServiceConnection = account;
                         this.Return_exservices = this.exservices;
                         this.CancelProcess = false;
                         this.Close();
@@ -337,7 +337,7 @@ namespace ResellerMailLib
             this.Close();
         }
 
-        private void ConnectToOutlook_Load(object sender, EventArgs e)
+        private void ConnectToLiveOffice365_Load(object sender, EventArgs e)
         {
             this.lblMailBoxName.Text = this.MailBoxName;
             if (this.SERVER == "On Premise Exchange Server 2010")
@@ -543,7 +543,7 @@ namespace ResellerMailLib
             this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
             this.Name = "ConnectToLiveOffice365";
             this.Text = "WUNL2DIkpI6aF";
-            this.Load += new System.EventHandler(this.ConnectToOutlook_Load);
+            this.Load += new System.EventHandler(this.ConnectToLiveOffice365_Load);
             this.ResumeLayout(false);
             this.PerformLayout();
 
