@@ -212,7 +212,7 @@ internal partial class Module1
 
   internal static unsafe void DestroyStdioFileEx(CStdioFileEx* file)
   {
-    ftj((CStdioFile*)file);
+    CStdioFile_Destructor((CStdioFile*)file);
   }
 
   /// <summary>
@@ -269,7 +269,7 @@ internal partial class Module1
         return 1;
       }
     }
-    return frs((CDialog*)dialog, pMsg);
+    return CDialog_PreTranslateMessage((CDialog*)dialog, pMsg);
   }
 
   /// <summary>
@@ -522,7 +522,7 @@ internal partial class Module1
 
   internal static unsafe void ForwardToDialogHandler(CEDBExportDlg* dialog)
   {
-    ehl(dialog);
+    CEDBExportDlg_Destructor(dialog);
   }
 
   internal static unsafe void IgnoreNotification(CEDBExportDlg* dialog, tagNMHDR* pNMHDR, int* pResult)
@@ -531,14 +531,14 @@ internal partial class Module1
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
-  internal static unsafe bool StringsEqual(ATL.ak* str1, ATL.ak* str2)
+  internal static unsafe bool StringsEqual(ATL.CStringT* str1, ATL.CStringT* str2)
   {
-    return fns(str1, foq((ATL.ba*)str2)) == 0;
+    return CStringT_Compare(str1, CSimpleStringT_ToPCXSTR((ATL.CSimpleStringT*)str2)) == 0;
   }
 
   [DebuggerStepThrough]
-  internal static unsafe bc* SetRecordsHandleTarget(
-    bc* handleHolder,
+  internal static unsafe RecordsHandle* SetRecordsHandleTarget(
+    RecordsHandle* handleHolder,
     BRIRETOCommonLibrary.kdsfbjkdgfgdbfdRecs2013 target)
   {
     IntPtr intPtr;
@@ -550,7 +550,7 @@ internal partial class Module1
     return handleHolder;
   }
 
-  internal static unsafe BRIRETOCommonLibrary.kdsfbjkdgfgdbfdRecs2013 GetRecordsHandleTarget(bc* handleHolder)
+  internal static unsafe BRIRETOCommonLibrary.kdsfbjkdgfgdbfdRecs2013 GetRecordsHandleTarget(RecordsHandle* handleHolder)
   {
     IntPtr intPtr;
     GCHandle gCHandle;
@@ -561,8 +561,8 @@ internal partial class Module1
   }
 
   [DebuggerStepThrough]
-  internal static unsafe bd* SetFolderTreeHandleTarget(
-    bd* handleHolder,
+  internal static unsafe FolderTreeHandle* SetFolderTreeHandleTarget(
+    FolderTreeHandle* handleHolder,
     BRIRETOCommonLibrary.ExMailBoxFolderTreeClass target)
   {
     IntPtr intPtr;
@@ -578,14 +578,14 @@ internal partial class Module1
   /// Points the converter at its inline buffer at offset 4 before converting, and uses code page 3,
   /// CP_THREADACP.
   /// </summary>
-  internal static unsafe ATL.fv* ConstructAnsiString(ATL.fv* converter, char* psz)
+  internal static unsafe ATL.CW2AEX* ConstructAnsiString(ATL.CW2AEX* converter, char* psz)
   {
     *(int*)converter = (int)((byte*)converter + 4);
     ConvertWideToAnsi(converter, psz, 3u);
     return converter;
   }
 
-  internal static unsafe ATL.fv* ConstructAnsiString(ATL.fv* converter, char* psz, uint nCodePage)
+  internal static unsafe ATL.CW2AEX* ConstructAnsiString(ATL.CW2AEX* converter, char* psz, uint nCodePage)
   {
     *(int*)converter = (int)((byte*)converter + 4);
     ConvertWideToAnsi(converter, psz, nCodePage);
@@ -595,7 +595,7 @@ internal partial class Module1
   /// <summary>
   /// Only a heap buffer is freed; the inline buffer at offset 4 is part of the converter itself.
   /// </summary>
-  internal static unsafe void DestroyAnsiString(ATL.fv* converter)
+  internal static unsafe void DestroyAnsiString(ATL.CW2AEX* converter)
   {
     sbyte* buffer;
 
@@ -606,7 +606,7 @@ internal partial class Module1
     }
   }
 
-  internal static unsafe sbyte* GetAnsiString(ATL.fv* converter)
+  internal static unsafe sbyte* GetAnsiString(ATL.CW2AEX* converter)
   {
     return *(sbyte**)converter;
   }
@@ -615,18 +615,18 @@ internal partial class Module1
   /// The elements are 28 bytes each, from begin at offset 12 to end at offset 16; for example, a
   /// span of 84 bytes holds 3 elements.
   /// </summary>
-  internal static unsafe uint GetBbVectorCount(std.fw* vector)
+  internal static unsafe uint GetWStringVectorCount(std.WStringVector* vector)
   {
     return (uint)((*(int*)((byte*)vector + 16) - *(int*)((byte*)vector + 12)) / 28);
   }
 
-  internal static unsafe std.bb* GetBbVectorElement(std.fw* vector, uint _Pos)
+  internal static unsafe std.WString* GetWStringVectorElement(std.WStringVector* vector, uint _Pos)
   {
     if (_Pos >= (uint)((*(int*)((byte*)vector + 16) - *(int*)((byte*)vector + 12)) / 28))
     {
       _invalid_parameter_noinfo();
     }
-    return (std.bb*)((int)(_Pos * 28u) + *(int*)((byte*)vector + 12));
+    return (std.WString*)((int)(_Pos * 28u) + *(int*)((byte*)vector + 12));
   }
 
   internal static unsafe void ReleaseStorage(std.fy* storage)
@@ -653,21 +653,21 @@ internal partial class Module1
   /// Destroys each 28-byte element and then frees the storage. Begin, end and capacity are reset
   /// even when the vector was already empty.
   /// </summary>
-  internal static unsafe void ClearAzVector(std.fu* vector)
+  internal static unsafe void ClearStringVector(std.StringVector* vector)
   {
-    std.az* current;
-    std.az* end;
+    std.String* current;
+    std.String* end;
     uint first;
 
     first = (uint)(*(int*)((byte*)vector + 12));
     if (first != 0u)
     {
-      end = (std.az*)*(int*)((byte*)vector + 16);
-      current = (std.az*)first;
+      end = (std.String*)*(int*)((byte*)vector + 16);
+      current = (std.String*)first;
       while (current != end)
       {
-        fqv(current);
-        current = (std.az*)((byte*)current + 28);
+        String_Destructor(current);
+        current = (std.String*)((byte*)current + 28);
       }
       delete(*(int*)((byte*)vector + 12));
     }
@@ -680,7 +680,7 @@ internal partial class Module1
   /// A null input leaves a null result with no buffer. The first try allows 4 bytes per character,
   /// including the terminator; for example, "abc" gives 16 bytes.
   /// </summary>
-  internal static unsafe void ConvertWideToAnsi(ATL.fv* converter, char* psz, uint nConvertCodePage)
+  internal static unsafe void ConvertWideToAnsi(ATL.CW2AEX* converter, char* psz, uint nConvertCodePage)
   {
     int bufferLength;
     int charCount;
@@ -710,21 +710,21 @@ internal partial class Module1
     }
   }
 
-  internal static unsafe void ClearBbVector(std.fw* vector)
+  internal static unsafe void ClearWStringVector(std.WStringVector* vector)
   {
-    std.bb* current;
-    std.bb* end;
+    std.WString* current;
+    std.WString* end;
     uint first;
 
     first = (uint)(*(int*)((byte*)vector + 12));
     if (first != 0u)
     {
-      end = (std.bb*)*(int*)((byte*)vector + 16);
-      current = (std.bb*)first;
+      end = (std.WString*)*(int*)((byte*)vector + 16);
+      current = (std.WString*)first;
       while (current != end)
       {
-        frb(current);
-        current = (std.bb*)((byte*)current + 28);
+        WString_Destructor(current);
+        current = (std.WString*)((byte*)current + 28);
       }
       delete(*(int*)((byte*)vector + 12));
     }
@@ -738,71 +738,71 @@ internal partial class Module1
     delete((void*)_Ptr);
   }
 
-  internal static unsafe void DestroyAzRange(std.fu* vector, std.az* _First, std.az* _Last)
+  internal static unsafe void DestroyStringRange(std.StringVector* vector, std.String* _First, std.String* _Last)
   {
-    std.az* current;
+    std.String* current;
 
     current = _First;
     while (current != _Last)
     {
-      fqv(current);
-      current = (std.az*)((byte*)current + 28);
+      String_Destructor(current);
+      current = (std.String*)((byte*)current + 28);
     }
   }
 
-  internal static unsafe void DeallocateNode(std.fz* allocator, std.az* _Ptr, uint count)
+  internal static unsafe void DeallocateNode(std.StringAllocator* allocator, std.String* _Ptr, uint count)
   {
     delete((void*)_Ptr);
   }
 
-  internal static unsafe void DestroyBbRange(std.fw* vector, std.bb* _First, std.bb* _Last)
+  internal static unsafe void DestroyWStringRange(std.WStringVector* vector, std.WString* _First, std.WString* _Last)
   {
-    std.bb* current;
+    std.WString* current;
 
     current = _First;
     while (current != _Last)
     {
-      frb(current);
-      current = (std.bb*)((byte*)current + 28);
+      WString_Destructor(current);
+      current = (std.WString*)((byte*)current + 28);
     }
   }
 
-  internal static unsafe void DeallocateNode(std.gb* allocator, std.bb* _Ptr, uint count)
+  internal static unsafe void DeallocateNode(std.WStringAllocator* allocator, std.WString* _Ptr, uint count)
   {
     delete((void*)_Ptr);
   }
 
-  internal static unsafe int IsListEmpty(gi* list)
+  internal static unsafe int IsListEmpty(IntList* list)
   {
     return (*(int*)((byte*)list + 12) == 0) ? 1 : 0;
   }
 
-  internal static unsafe __POSITION* GetListHeadPosition(gi* list)
+  internal static unsafe __POSITION* GetListHeadPosition(IntList* list)
   {
     return (__POSITION*)*(int*)((byte*)list + 4);
   }
 
-  internal static unsafe int* GetListNext(gi* list, __POSITION** rPosition)
+  internal static unsafe int* GetListNext(IntList* list, __POSITION** rPosition)
   {
-    gi.CNode* node;
+    IntList.CNode* node;
 
-    node = (gi.CNode*)*(int*)rPosition;
+    node = (IntList.CNode*)*(int*)rPosition;
     *(int*)rPosition = *(int*)node;
     return (int*)((byte*)node + 8);
   }
 
-  internal static unsafe void SerializeIntArray(gk* array, CArchive* archive)
+  internal static unsafe void SerializeIntArray(IntArray* array, CArchive* archive)
   {
     uint count;
 
     if ((*(int*)((byte*)archive + 24) & 1) == 0)
     {
-      frn(archive, (uint)(*(int*)((byte*)array + 8)));
+      CArchive_WriteCount(archive, (uint)(*(int*)((byte*)array + 8)));
     }
     else
     {
-      count = frm(archive);
-      epd(array, (int)count, -1);
+      count = CArchive_ReadCount(archive);
+      IntArray_SetSize(array, (int)count, -1);
     }
     SerializeIntElements(archive, (int*)*(int*)((byte*)array + 4), *(int*)((byte*)array + 8));
   }
@@ -862,23 +862,23 @@ internal partial class Module1
     }
   }
 
-  internal static unsafe std.az* MoveAzRangeBackward(std.az* _First, std.az* _Last, std.az* _Dest)
+  internal static unsafe std.String* MoveStringRangeBackward(std.String* _First, std.String* _Last, std.String* _Dest)
   {
-    std.az* current;
-    std.az* result;
+    std.String* current;
+    std.String* result;
     long offset;
 
     // Returns the start of the moved range: _Dest minus the element count times 28. It copies from
     // the back, so a destination overlapping the source to the right is safe.
-    result = (std.az*)((byte*)_Dest - ((byte*)_Last - (byte*)_First) / 28 * 28);
+    result = (std.String*)((byte*)_Dest - ((byte*)_Last - (byte*)_First) / 28 * 28);
     current = _Last;
     if (_First != _Last)
     {
       offset = (byte*)_Dest - (byte*)_Last;
       do
       {
-        current = (std.az*)((byte*)current - 28);
-        frg((std.az*)((byte*)current + offset), current);
+        current = (std.String*)((byte*)current - 28);
+        String_Assign((std.String*)((byte*)current + offset), current);
       }
       while (current != _First);
     }
@@ -915,7 +915,7 @@ internal partial class Module1
         {
           chunk = 536870911u;
         }
-        frj(ar, (void*)current, chunk * 4u);
+        CArchive_Write(ar, (void*)current, chunk * 4u);
         remaining = remaining - chunk;
         current = current + chunk;
       }
@@ -933,7 +933,7 @@ internal partial class Module1
           chunk = 536870911u;
         }
         byteCount = chunk * 4u;
-        if (fri(ar, (void*)current, byteCount) != byteCount)
+        if (CArchive_Read(ar, (void*)current, byteCount) != byteCount)
         {
           AfxThrowArchiveException(3, 0);
           return;
@@ -948,7 +948,7 @@ internal partial class Module1
   /// Puts the node back on the free list. When the count reaches zero, the list is reset and its
   /// block storage is released.
   /// </summary>
-  internal static unsafe void FreeListNode(gi* list, gi.CNode* node)
+  internal static unsafe void FreeListNode(IntList* list, IntList.CNode* node)
   {
     *(int*)node = *(int*)((byte*)list + 16);
     *(int*)((byte*)list + 16) = (int)node;
@@ -959,7 +959,7 @@ internal partial class Module1
       *(int*)((byte*)list + 16) = 0;
       *(int*)((byte*)list + 8) = 0;
       *(int*)((byte*)list + 4) = 0;
-      frk(*(int*)((byte*)list + 20));
+      CPlex_FreeDataChain(*(int*)((byte*)list + 20));
       *(int*)((byte*)list + 20) = 0;
     }
   }
@@ -989,7 +989,7 @@ internal partial class Module1
         {
           chunk = 536870911u;
         }
-        frj(ar, (void*)current, chunk * 4u);
+        CArchive_Write(ar, (void*)current, chunk * 4u);
         remaining = remaining - chunk;
         current = current + chunk;
       }
@@ -1007,7 +1007,7 @@ internal partial class Module1
           chunk = 536870911u;
         }
         byteCount = chunk * 4u;
-        if (fri(ar, (void*)current, byteCount) != byteCount)
+        if (CArchive_Read(ar, (void*)current, byteCount) != byteCount)
         {
           AfxThrowArchiveException(3, 0);
           return;
@@ -1018,35 +1018,35 @@ internal partial class Module1
     }
   }
 
-  internal static unsafe void RemoveAllStrings(gj* list)
+  internal static unsafe void RemoveAllStrings(StringList* list)
   {
-    gj.CNode* node;
+    StringList.CNode* node;
 
-    node = (gj.CNode*)*(int*)((byte*)list + 4);
+    node = (StringList.CNode*)*(int*)((byte*)list + 4);
     while (node != null)
     {
-      fpd((ATL.ak*)((byte*)node + 8));
-      node = (gj.CNode*)*(int*)node;
+      CStringT_Destructor((ATL.CStringT*)((byte*)node + 8));
+      node = (StringList.CNode*)*(int*)node;
     }
     *(int*)((byte*)list + 12) = 0;
     *(int*)((byte*)list + 16) = 0;
     *(int*)((byte*)list + 8) = 0;
     *(int*)((byte*)list + 4) = 0;
-    frk(*(int*)((byte*)list + 20));
+    CPlex_FreeDataChain(*(int*)((byte*)list + 20));
     *(int*)((byte*)list + 20) = 0;
   }
 
   /// <summary>
   /// If copy-constructing the element throws, the placement delete runs; it does nothing.
   /// </summary>
-  internal static unsafe void ConstructAz(std.fz* allocator, std.az* _Ptr, std.az* _Val)
+  internal static unsafe void ConstructString(std.StringAllocator* allocator, std.String* _Ptr, std.String* _Val)
   {
     bool constructed = false;
     try
     {
       if (_Ptr != null)
       {
-        fqu(_Ptr, _Val);
+        String_CopyConstruct(_Ptr, _Val);
       }
       constructed = true;
     }
@@ -1145,17 +1145,17 @@ internal partial class Module1
 
   internal static unsafe void ClearStringArray(CStringArray* array)
   {
-    fsg(array, 0, -1);
+    CStringArray_SetSize(array, 0, -1);
   }
 
   /// <summary>
   /// An out-of-range index throws; the null return is never reached.
   /// </summary>
-  internal static unsafe ATL.ak* GetStringAt(CStringArray* array, int nIndex)
+  internal static unsafe ATL.CStringT* GetStringAt(CStringArray* array, int nIndex)
   {
     if (nIndex >= 0 && nIndex < *(int*)((byte*)array + 8))
     {
-      return (ATL.ak*)(nIndex * 4 + *(int*)((byte*)array + 4));
+      return (ATL.CStringT*)(nIndex * 4 + *(int*)((byte*)array + 4));
     }
     AfxThrowInvalidArgException();
     return null;
@@ -1164,23 +1164,23 @@ internal partial class Module1
   /// <summary>
   /// Returns the index of the new element, which is the size before the call.
   /// </summary>
-  internal static unsafe int AddString(CStringArray* array, ATL.ak* newElement)
+  internal static unsafe int AddString(CStringArray* array, ATL.CStringT* newElement)
   {
     int index;
 
     index = *(int*)((byte*)array + 8);
-    fsh(array, index, newElement);
+    CStringArray_SetAtGrow(array, index, newElement);
     return index;
   }
 
   internal static unsafe char* wcsrchr(char* _Str, [MarshalAs(UnmanagedType.U2)] char _Ch)
   {
-    return fwh(_Str, _Ch);
+    return crt_wcsrchr(_Str, _Ch);
   }
 
   internal static unsafe char* wcsstr(char* _Str, char* _SubStr)
   {
-    return fwi(_Str, _SubStr);
+    return crt_wcsstr(_Str, _SubStr);
   }
 
   /// <summary>

@@ -6,7 +6,7 @@ internal partial class Module1
 {
     /// <summary>
     /// Zeroes all four 32-bit fields so DestroyBase64Encoder can pass the fields at offsets 0 and 8
-    /// to fnr even when nothing was ever stored in them.
+    /// to DeleteArray even when nothing was ever stored in them.
     /// </summary>
     internal unsafe static aoBase64Encoder* ConstructBase64Encoder(aoBase64Encoder* encoder)
     {
@@ -20,25 +20,25 @@ internal partial class Module1
 
     /// <summary>
     /// Releases the two buffers held at offsets 0 and 8 and resets all four fields to zero, so
-    /// calling it a second time hands fnr only zero values.
+    /// calling it a second time hands DeleteArray only zero values.
     /// </summary>
     internal unsafe static void DestroyBase64Encoder(aoBase64Encoder* encoder)
     {
         // The field at offset 4 is reset together with the one at offset 0, which suggests the two
         // travel as a pair and offset 4 owns no storage of its own.
-        fnr(*(int*)encoder);
+        DeleteArray(*(int*)encoder);
         *(int*)encoder = 0;
         *(int*)((byte*)encoder + 4) = 0;
         // The field at offset 12 is reset together with the one at offset 8, in the same way as
         // the pair above.
-        fnr(*(int*)((byte*)encoder + 8));
+        DeleteArray(*(int*)((byte*)encoder + 8));
         *(int*)((byte*)encoder + 12) = 0;
         *(int*)((byte*)encoder + 8) = 0;
     }
 
     internal unsafe static CRuntimeClass* GetThisRuntimeClass()
     {
-        return foz();
+        return browsefile_GetThisClass();
     }
 
     internal unsafe static void DoDataExchange(browsefile* dialog, CDataExchange* pDX)
@@ -48,30 +48,30 @@ internal partial class Module1
 
     internal unsafe static AFX_MSGMAP* GetMessageMap(browsefile* dialog)
     {
-        return duu();
+        return browsefile_GetThisMessageMap();
     }
 
     internal unsafe static void DestroyExplorer(CExplorer1* explorer)
     {
-        fov((CWnd*)explorer);
+        CWnd_Destructor((CWnd*)explorer);
     }
 
     internal unsafe static void DestroyBrowseFile(browsefile* dialog)
     {
-        fox((CDialog*)dialog);
+        CDialog_Destructor((CDialog*)dialog);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal unsafe static bool StringEquals(ATL.ak* str1, char* psz2)
+    internal unsafe static bool StringEquals(ATL.CStringT* str1, char* psz2)
     {
-        return fns(str1, psz2) == 0;
+        return CStringT_Compare(str1, psz2) == 0;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal unsafe static bool StringNotEquals(ATL.ak* str1, char* psz2)
+    internal unsafe static bool StringNotEquals(ATL.CStringT* str1, char* psz2)
     {
         int result;
-        if (fns(str1, psz2) == 0)
+        if (CStringT_Compare(str1, psz2) == 0)
         {
             result = 0;
         }
@@ -83,7 +83,7 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal unsafe static void ReleaseHandle(bc* holder)
+    internal unsafe static void ReleaseHandle(RecordsHandle* holder)
     {
         GCHandle handle = (GCHandle)new IntPtr(*(int*)holder);
         handle.Free();
@@ -91,7 +91,7 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal unsafe static void ReleaseHandle(bd* holder)
+    internal unsafe static void ReleaseHandle(FolderTreeHandle* holder)
     {
         GCHandle handle = (GCHandle)new IntPtr(*(int*)holder);
         handle.Free();
@@ -100,12 +100,12 @@ internal partial class Module1
 
     internal unsafe static int CreateDialog(CDialog* dialog, uint nIDTemplate, CWnd* pParentWnd)
     {
-        return dvn(dialog, (ushort)nIDTemplate, pParentWnd);
+        return CDialog_Create(dialog, (ushort)nIDTemplate, pParentWnd);
     }
 
     internal unsafe static int ShowMessageBox(CWnd* window, char* lpszText, char* lpszCaption, uint nType)
     {
-        return foj(window, lpszText, lpszCaption, nType);
+        return CWnd_MessageBox(window, lpszText, lpszCaption, nType);
     }
 
     internal unsafe static void Serialize(CObject* obj, CArchive* ar)
@@ -136,12 +136,12 @@ internal partial class Module1
 
     internal unsafe static _TREEITEM* InsertTreeItem(CTreeCtrl* tree, char* lpszItem, int nImage, int nSelectedImage, _TREEITEM* hParent, _TREEITEM* hInsertAfter)
     {
-        return dwb(tree, 35u, lpszItem, nImage, nSelectedImage, 0u, 0u, 0, hParent, hInsertAfter);
+        return CTreeCtrl_InsertItem(tree, 35u, lpszItem, nImage, nSelectedImage, 0u, 0u, 0, hParent, hInsertAfter);
     }
 
     internal unsafe static AFX_MSGMAP* GetMessageMap(CFolderTreeCtrl1* tree)
     {
-        return dwg();
+        return CFolderTreeCtrl1_GetThisMessageMap();
     }
 
     /// <summary>
@@ -155,7 +155,7 @@ internal partial class Module1
         _TREEITEM* child = (_TREEITEM*)SendMessageW(*(HWND__**)((byte*)tree + 32), 4362u, 4u, (int)hItem);
         while (child != null)
         {
-            if ((fpm((CTreeCtrl*)tree, child, 16u) & 16u) != 0u)
+            if ((CTreeCtrl_GetItemState((CTreeCtrl*)tree, child, 16u) & 16u) != 0u)
             {
                 return 1;
             }
@@ -186,7 +186,7 @@ internal partial class Module1
             int state = boldState;
             // Mask 8 is TVIF_STATE and the state mask 16 limits the change to the bold bit, so the
             // check image and the other state bits are left alone.
-            fpl((CTreeCtrl*)tree, parent, 8u, null, 0, 0, (uint)state, 16u, 0);
+            CTreeCtrl_SetItem((CTreeCtrl*)tree, parent, 8u, null, 0, 0, (uint)state, 16u, 0);
         }
     }
 
@@ -202,7 +202,7 @@ internal partial class Module1
             // Bits 12 to 15 hold the state image index. Subtracting 1 maps index 1 to 0, so this
             // test matches exactly the unchecked image. Index 0, meaning no check box, does not
             // count as unchecked.
-            if (((fpm((CTreeCtrl*)tree, child, uint.MaxValue) >> 12) & 3u) - 1u == 0u)
+            if (((CTreeCtrl_GetItemState((CTreeCtrl*)tree, child, uint.MaxValue) >> 12) & 3u) - 1u == 0u)
             {
                 return 0;
             }
@@ -212,7 +212,7 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Walks from hItem's parent up to the root. Each ancestor is checked through dwr when all its
+    /// Walks from hItem's parent up to the root. Each ancestor is checked through CheckItem when all its
     /// children are checked and unchecked otherwise. The walk has to go upward in this order
     /// because each level reads the state just written at the level below it.
     /// </summary>
@@ -226,7 +226,7 @@ internal partial class Module1
             {
                 if (AllChildrenChecked(tree, parent) != 0)
                 {
-                    dwr(tree, parent);
+                    CheckItem(tree, parent);
                 }
                 else
                 {
@@ -247,7 +247,7 @@ internal partial class Module1
     /// </summary>
     internal unsafe static int GetCheck(CFolderTreeCtrl1* tree, _TREEITEM* hItem)
     {
-        return (int)((fpm((CTreeCtrl*)tree, hItem, uint.MaxValue) >> 12) & 3u) - 1;
+        return (int)((CTreeCtrl_GetItemState((CTreeCtrl*)tree, hItem, uint.MaxValue) >> 12) & 3u) - 1;
     }
 
     /// <summary>
@@ -257,10 +257,10 @@ internal partial class Module1
     {
         // Clearing 0x2000 and setting 0x1000 turns state image 2 into image 1. The other state
         // bits are kept, because they were read back with a full mask.
-        uint state = fpm((CTreeCtrl*)tree, hItem, uint.MaxValue) & 0xFFFFDFFFu | 0x1000u;
-        fpl((CTreeCtrl*)tree, hItem, 8u, null, 0, 0, state, uint.MaxValue, 0);
+        uint state = CTreeCtrl_GetItemState((CTreeCtrl*)tree, hItem, uint.MaxValue) & 0xFFFFDFFFu | 0x1000u;
+        CTreeCtrl_SetItem((CTreeCtrl*)tree, hItem, 8u, null, 0, 0, state, uint.MaxValue, 0);
         // Removes bold from the same item, so an unchecked item is never shown in bold.
-        fpl((CTreeCtrl*)tree, hItem, 8u, null, 0, 0, 0u, 16u, 0);
+        CTreeCtrl_SetItem((CTreeCtrl*)tree, hItem, 8u, null, 0, 0, 0u, 16u, 0);
     }
 
     /// <summary>
@@ -275,9 +275,9 @@ internal partial class Module1
         {
             do
             {
-                uint state = fpm((CTreeCtrl*)tree, child, uint.MaxValue) & 0xFFFFDFFFu | 0x1000u;
-                fpl((CTreeCtrl*)tree, child, 8u, null, 0, 0, state, uint.MaxValue, 0);
-                fpl((CTreeCtrl*)tree, child, 8u, null, 0, 0, 0u, 16u, 0);
+                uint state = CTreeCtrl_GetItemState((CTreeCtrl*)tree, child, uint.MaxValue) & 0xFFFFDFFFu | 0x1000u;
+                CTreeCtrl_SetItem((CTreeCtrl*)tree, child, 8u, null, 0, 0, state, uint.MaxValue, 0);
+                CTreeCtrl_SetItem((CTreeCtrl*)tree, child, 8u, null, 0, 0, 0u, 16u, 0);
                 UncheckItemAndChildren(tree, child);
                 child = (_TREEITEM*)SendMessageW(*(HWND__**)((byte*)tree + 32), 4362u, 1u, (int)child);
             }
@@ -286,18 +286,18 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Checks hItem and its whole subtree through dwr. Each child receives dwr twice, once here and
+    /// Checks hItem and its whole subtree through CheckItem. Each child receives CheckItem twice, once here and
     /// once at the start of the recursion.
     /// </summary>
     internal unsafe static void CheckItemAndChildren(CFolderTreeCtrl1* tree, _TREEITEM* hItem)
     {
-        dwr(tree, hItem);
+        CheckItem(tree, hItem);
         _TREEITEM* child = (_TREEITEM*)SendMessageW(*(HWND__**)((byte*)tree + 32), 4362u, 4u, (int)hItem);
         if (child != null)
         {
             do
             {
-                dwr(tree, child);
+                CheckItem(tree, child);
                 CheckItemAndChildren(tree, child);
                 child = (_TREEITEM*)SendMessageW(*(HWND__**)((byte*)tree + 32), 4362u, 1u, (int)child);
             }
@@ -337,9 +337,9 @@ internal partial class Module1
         {
             do
             {
-                uint state = fpm((CTreeCtrl*)tree, child, uint.MaxValue) & 0xFFFFDFFFu | 0x1000u;
-                fpl((CTreeCtrl*)tree, child, 8u, null, 0, 0, state, uint.MaxValue, 0);
-                fpl((CTreeCtrl*)tree, child, 8u, null, 0, 0, 0u, 16u, 0);
+                uint state = CTreeCtrl_GetItemState((CTreeCtrl*)tree, child, uint.MaxValue) & 0xFFFFDFFFu | 0x1000u;
+                CTreeCtrl_SetItem((CTreeCtrl*)tree, child, 8u, null, 0, 0, state, uint.MaxValue, 0);
+                CTreeCtrl_SetItem((CTreeCtrl*)tree, child, 8u, null, 0, 0, 0u, 16u, 0);
                 UncheckChildren(tree, child);
                 child = (_TREEITEM*)SendMessageW(*(HWND__**)((byte*)tree + 32), 4362u, 1u, (int)child);
             }
@@ -348,7 +348,7 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Checks every item below hItem through dwr, but not hItem itself.
+    /// Checks every item below hItem through CheckItem, but not hItem itself.
     /// </summary>
     internal unsafe static void CheckChildren(CFolderTreeCtrl1* tree, _TREEITEM* hItem)
     {
@@ -357,7 +357,7 @@ internal partial class Module1
         {
             do
             {
-                dwr(tree, child);
+                CheckItem(tree, child);
                 CheckChildren(tree, child);
                 child = (_TREEITEM*)SendMessageW(*(HWND__**)((byte*)tree + 32), 4362u, 1u, (int)child);
             }
@@ -374,14 +374,14 @@ internal partial class Module1
     {
         if (*(int*)((byte*)wrapper + 4) == 0)
         {
-            ATL.ba* dllName = (ATL.ba*)((byte*)wrapper + 12);
-            HINSTANCE__* module = GetModuleHandleW(fpw(dllName));
+            ATL.CSimpleStringT* dllName = (ATL.CSimpleStringT*)((byte*)wrapper + 12);
+            HINSTANCE__* module = GetModuleHandleW(CSimpleStringT_GetString(dllName));
             *(HINSTANCE__**)((byte*)wrapper + 4) = module;
             // When LoadLibraryW also fails, the handle stays null and every later call tries the
             // lookup and the load again.
             if (module == null)
             {
-                HINSTANCE__* loaded = LoadLibraryW(fpw(dllName));
+                HINSTANCE__* loaded = LoadLibraryW(CSimpleStringT_GetString(dllName));
                 *(HINSTANCE__**)((byte*)wrapper + 4) = loaded;
                 int isLoaded;
                 if (loaded == null)
@@ -414,7 +414,7 @@ internal partial class Module1
 
     internal unsafe static void DestroyExportApp(CEDBExportApp* app)
     {
-        fqg((CWinApp*)app);
+        CWinApp_Destructor((CWinApp*)app);
     }
 
     /// <summary>
@@ -493,7 +493,7 @@ internal partial class Module1
 
     internal unsafe static sbyte* GetErrorMessage(std.logic_error* error)
     {
-        return fqw((std.az*)((byte*)error + 12));
+        return String_CStr((std.String*)((byte*)error + 12));
     }
 
     /// <summary>
@@ -522,27 +522,27 @@ internal partial class Module1
 
     internal unsafe static void RegisterCleanup1()
     {
-        _atexit_m((delegate*<void>)(&dzx));
+        _atexit_m((delegate*<void>)(&ReleaseBrowseFileMessageMap));
     }
 
     internal unsafe static void RegisterCleanup2()
     {
-        _atexit_m((delegate*<void>)(&eal));
+        _atexit_m((delegate*<void>)(&ReleaseFolderTreeMessageMap));
     }
 
     internal unsafe static void RegisterCleanup3()
     {
-        _atexit_m((delegate*<void>)(&ean));
+        _atexit_m((delegate*<void>)(&ReleaseAboutDlgMessageMap));
     }
 
     internal unsafe static void RegisterCleanup4()
     {
-        _atexit_m((delegate*<void>)(&eap));
+        _atexit_m((delegate*<void>)(&ReleaseExportDlgMessageMap));
     }
 
-    internal unsafe static std.az* GetToken(Splitter* splitter, uint index)
+    internal unsafe static std.String* GetToken(Splitter* splitter, uint index)
     {
-        return emq((std.fu*)splitter, index);
+        return StringVector_At((std.StringVector*)splitter, index);
     }
 
     /// <summary>
@@ -555,7 +555,7 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Bubble sort that repeats full passes until a pass makes no swap. efm reports whether it
+    /// Bubble sort that repeats full passes until a pass makes no swap. CompareAndSwap reports whether it
     /// swapped the pair at index. An array of zero or one element leaves the loop on the first
     /// pass.
     /// </summary>
@@ -574,10 +574,10 @@ internal partial class Module1
             }
             do
             {
-                swapped = swapped | efm(array, index);
+                swapped = swapped | CompareAndSwap(array, index);
                 index = index + 1;
                 // The count is read again after every comparison, so the bound follows any change
-                // efm makes to the size.
+                // CompareAndSwap makes to the size.
                 last = *(int*)((byte*)array + 8) - 1;
             }
             while (index < last);
@@ -605,12 +605,12 @@ internal partial class Module1
 
     internal unsafe static void DestroyProgressDialog(szProgressDialog* dialog)
     {
-        fld((CUPDialog*)dialog);
+        CUPDialog_Destructor((CUPDialog*)dialog);
     }
 
     internal unsafe static void DestroyAboutDlg(CAboutDlg* dialog)
     {
-        fox((CDialog*)dialog);
+        CDialog_Destructor((CDialog*)dialog);
     }
 
     internal unsafe static void DoDataExchange(CAboutDlg* dialog, CDataExchange* pDX)
@@ -619,7 +619,7 @@ internal partial class Module1
 
     internal unsafe static AFX_MSGMAP* GetMessageMap(CAboutDlg* dialog)
     {
-        return efv();
+        return CAboutDlg_GetThisMessageMap();
     }
 
     internal unsafe static void DoDataExchange(CEDBExportDlg* dialog, CDataExchange* pDX)
@@ -640,7 +640,7 @@ internal partial class Module1
 
     internal unsafe static AFX_MSGMAP* GetMessageMap(CEDBExportDlg* dialog)
     {
-        return egc();
+        return CEDBExportDlg_GetThisMessageMap();
     }
 
     internal unsafe static HICON__* GetIcon(CEDBExportDlg* dialog)
@@ -1049,6 +1049,6 @@ internal partial class Module1
 
     internal unsafe static void DestroySortStringArray(CSortStringArray* array)
     {
-        ftg((CStringArray*)array);
+        CStringArray_Destructor((CStringArray*)array);
     }
 }

@@ -343,17 +343,17 @@ internal partial class Module1
 
     internal static unsafe void RegisterExitCleanup()
     {
-        _atexit_m((delegate*<void>)&fcs);
+        _atexit_m((delegate*<void>)&ReleaseSplitterMessageMap);
     }
 
     internal static unsafe void RegisterSecondExitCleanup()
     {
-        _atexit_m((delegate*<void>)&fcu);
+        _atexit_m((delegate*<void>)&ReleaseBrowseFileRuntimeClass);
     }
 
     /// <summary>
-    /// Bit 1 of the archive flags at offset 24 selects direction. Clear uses frj for every chunk.
-    /// Set uses fri and checks each chunk's byte count, throwing an archive exception when it comes
+    /// Bit 1 of the archive flags at offset 24 selects direction. Clear uses CArchive_Write for every chunk.
+    /// Set uses CArchive_Read and checks each chunk's byte count, throwing an archive exception when it comes
     /// up short.
     /// </summary>
     internal static unsafe void SerializeMessageTableElements(CArchive* ar, _MsgTable** pElements, int nCount)
@@ -373,7 +373,7 @@ internal partial class Module1
             while (nOutstandingBytes > 0)
             {
                 nLimit = nOutstandingBytes < 0x1FFFFFFF ? nOutstandingBytes : 0x1FFFFFFF;
-                frj(ar, (void*)pObj, nLimit * 4);
+                CArchive_Write(ar, (void*)pObj, nLimit * 4);
                 nOutstandingBytes -= nLimit;
                 pObj = (_MsgTable**)((nint)pObj + (int)(nLimit * 4));
             }
@@ -383,7 +383,7 @@ internal partial class Module1
             while (nOutstandingBytes > 0)
             {
                 nLimit = nOutstandingBytes < 0x1FFFFFFF ? nOutstandingBytes : 0x1FFFFFFF;
-                if (fri(ar, (void*)pObj, nLimit * 4) != (nLimit * 4))
+                if (CArchive_Read(ar, (void*)pObj, nLimit * 4) != (nLimit * 4))
                 {
                     AfxThrowArchiveException(3, 0);
                     break;
@@ -414,7 +414,7 @@ internal partial class Module1
             while (nOutstandingBytes > 0)
             {
                 nLimit = nOutstandingBytes < 0x1FFFFFFF ? nOutstandingBytes : 0x1FFFFFFF;
-                frj(ar, (void*)pObj, nLimit * 4);
+                CArchive_Write(ar, (void*)pObj, nLimit * 4);
                 nOutstandingBytes -= nLimit;
                 pObj = (_AttachmentTable**)((nint)pObj + (int)(nLimit * 4));
             }
@@ -424,7 +424,7 @@ internal partial class Module1
             while (nOutstandingBytes > 0)
             {
                 nLimit = nOutstandingBytes < 0x1FFFFFFF ? nOutstandingBytes : 0x1FFFFFFF;
-                if (fri(ar, (void*)pObj, nLimit * 4) != (nLimit * 4))
+                if (CArchive_Read(ar, (void*)pObj, nLimit * 4) != (nLimit * 4))
                 {
                     AfxThrowArchiveException(3, 0);
                     break;
@@ -438,11 +438,11 @@ internal partial class Module1
 
     /// <summary>
     /// Offset 108 holds the high 32 bits and offset 112 the low 32 bits. Example: high 1, low 0x10
-    /// gives 4294967312. The size is filled in whatever fdy returns.
+    /// gives 4294967312. The size is filled in whatever CPath_GetStatus returns.
     /// </summary>
     internal static unsafe int GetStatusWithSize(CPath* f, long* nSize)
     {
-        int result = fdy(f);
+        int result = CPath_GetStatus(f);
         (*nSize) = ((uint)(*(int*)((nint)f + 108)) * 4294967296L) + ((uint)(*(int*)((nint)f + 112)));
         return result;
     }
@@ -451,16 +451,16 @@ internal partial class Module1
     /// The element count travels ahead of the elements. On load the array is resized to that count
     /// before the raw bytes are read into it. Grow-by -1 keeps the current growth setting.
     /// </summary>
-    internal static unsafe void SerializeArgumentArray(be* rgInfo, CArchive* ar)
+    internal static unsafe void SerializeArgumentArray(ArgumentArray* rgInfo, CArchive* ar)
     {
         if (((*(int*)((nint)ar + 24)) & 1) == 0)
         {
-            frn(ar, (uint)(*(int*)((nint)rgInfo + 8)));
+            CArchive_WriteCount(ar, (uint)(*(int*)((nint)rgInfo + 8)));
         }
         else
         {
-            uint inWord = frm(ar);
-            fef(rgInfo, (int)inWord, -1);
+            uint inWord = CArchive_ReadCount(ar);
+            ArgumentArray_SetSize(rgInfo, (int)inWord, -1);
         }
 
         SerializeArgumentElements(ar, (CPath.CArgument*)(*(int*)((nint)rgInfo + 4)), *(int*)((nint)rgInfo + 8));
@@ -470,7 +470,7 @@ internal partial class Module1
     /// Grows the array to nIndex+1 when the index is past the end, then overwrites slot nIndex.
     /// Negative indexes throw.
     /// </summary>
-    internal static unsafe void SetArgumentAtGrow(be* f, int nIndex, CPath.CArgument* newElement)
+    internal static unsafe void SetArgumentAtGrow(ArgumentArray* f, int nIndex, CPath.CArgument* newElement)
     {
         if (nIndex < 0)
         {
@@ -480,15 +480,15 @@ internal partial class Module1
         CPath.CArgument* pNewData;
         if (nIndex >= (*(int*)((nint)f + 8)))
         {
-            fef(f, nIndex + 1, -1);
+            ArgumentArray_SetSize(f, nIndex + 1, -1);
         }
 
         // Elements are 16 bytes apart. The byte at +4 is copied directly; the members at +8 and
-        // +12 go through fpb rather than a raw copy.
+        // +12 go through CStringT_Assign rather than a raw copy.
         pNewData = (CPath.CArgument*)((nIndex * 0x10) + (*(int*)((nint)f + 4)));
         (*(sbyte*)((nint)pNewData + 4)) = (*(sbyte*)((nint)newElement + 4));
-        fpb((ATL.ak*)((nint)pNewData + 8), (ATL.ak*)((nint)newElement + 8));
-        fpb((ATL.ak*)((nint)pNewData + 12), (ATL.ak*)((nint)newElement + 12));
+        CStringT_Assign((ATL.CStringT*)((nint)pNewData + 8), (ATL.CStringT*)((nint)newElement + 8));
+        CStringT_Assign((ATL.CStringT*)((nint)pNewData + 12), (ATL.CStringT*)((nint)newElement + 12));
     }
 
     /// <summary>
@@ -512,7 +512,7 @@ internal partial class Module1
             {
                 nLimit = nOutstandingBytes < 0x07FFFFFF ? nOutstandingBytes : 0x07FFFFFF;
                 nBytes = nLimit * 0x10;
-                frj(ar, (void*)pObj, nBytes);
+                CArchive_Write(ar, (void*)pObj, nBytes);
                 nOutstandingBytes -= nLimit;
                 pObj = (CPath.CArgument*)((nint)pObj + (int)nBytes);
             }
@@ -523,7 +523,7 @@ internal partial class Module1
             {
                 nLimit = nOutstandingBytes < 0x07FFFFFF ? nOutstandingBytes : 0x07FFFFFF;
                 nBytes = nLimit * 0x10;
-                if (fri(ar, (void*)pObj, nBytes) != nBytes)
+                if (CArchive_Read(ar, (void*)pObj, nBytes) != nBytes)
                 {
                     AfxThrowArchiveException(3, 0);
                     break;
@@ -590,7 +590,7 @@ internal partial class Module1
         return (int)((nint)result - (nint)sz >> 1 << 1);
     }
 
-    internal static unsafe void FreeInstructionData(ATL.ib* rgData)
+    internal static unsafe void FreeInstructionData(ATL.CAtlRegExp* rgData)
     {
         uint vtoptr = (uint)(*(int*)((nint)rgData + 4));
         if (vtoptr != 0)
@@ -599,9 +599,9 @@ internal partial class Module1
         }
     }
 
-    internal static unsafe void ReleaseCheckpoint(ATL.ie* chk)
+    internal static unsafe void ReleaseCheckpoint(ATL.CheckpointPtr* chk)
     {
-        fnr(*(int*)chk);
+        DeleteArray(*(int*)chk);
         (*(int*)chk) = 0;
     }
 
@@ -610,9 +610,9 @@ internal partial class Module1
     /// exceed the end pointer at offset 16. The result pairs the owner (first field) with the start
     /// pointer.
     /// </summary>
-    internal static unsafe std.ig* GetRangeBegin(std.fw* _this, std.ig* _Result)
+    internal static unsafe std.WStringVectorIterator* GetRangeBegin(std.WStringVector* _this, std.WStringVectorIterator* _Result)
     {
-        std.bb* _Ptr_container = (std.bb*)(*(int*)((nint)_this + 12));
+        std.WString* _Ptr_container = (std.WString*)(*(int*)((nint)_this + 12));
         (*(int*)_Result) = 0;
         if (!((nuint)_Ptr_container <= (uint)(*(int*)((nint)_this + 16))))
         {
@@ -627,9 +627,9 @@ internal partial class Module1
     /// <summary>
     /// Same ordering check as GetRangeBegin; the result carries the end pointer instead.
     /// </summary>
-    internal static unsafe std.ig* GetRangeEnd(std.fw* _this, std.ig* _Result)
+    internal static unsafe std.WStringVectorIterator* GetRangeEnd(std.WStringVector* _this, std.WStringVectorIterator* _Result)
     {
-        std.bb* _Ptr_container = (std.bb*)(*(int*)((nint)_this + 16));
+        std.WString* _Ptr_container = (std.WString*)(*(int*)((nint)_this + 16));
         (*(int*)_Result) = 0;
         if (!((uint)(*(int*)((nint)_this + 12)) <= (nuint)_Ptr_container))
         {
@@ -641,9 +641,9 @@ internal partial class Module1
         return _Result;
     }
 
-    internal static unsafe void ReleaseMatchContext(ATL.ih* top)
+    internal static unsafe void ReleaseMatchContext(ATL.MatchGroupPtr* top)
     {
-        fnr(*(int*)top);
+        DeleteArray(*(int*)top);
         (*(int*)top) = 0;
     }
 
@@ -667,7 +667,7 @@ internal partial class Module1
     /// Frees the buffer and zeroes the pointer first, so the following resets never leave a
     /// dangling pointer. Offset 28 is set to 1, not 0.
     /// </summary>
-    internal static unsafe void ResetInstructionArray(ATL.ib* rgData)
+    internal static unsafe void ResetInstructionArray(ATL.CAtlRegExp* rgData)
     {
         uint vtoptr = (uint)(*(int*)((nint)rgData + 4));
         if (vtoptr != 0)
@@ -684,25 +684,25 @@ internal partial class Module1
         (*(int*)rgData) = 0;
     }
 
-    internal static unsafe ATL.ib.INSTRUCTION* GetInstruction(ATL.ib* rgData, uint nIndex)
+    internal static unsafe ATL.CAtlRegExp.INSTRUCTION* GetInstruction(ATL.CAtlRegExp* rgData, uint nIndex)
     {
         // Bounds are checked against the count at offset 8. An index equal to the count is already
         // out of range; elements are 8 bytes apart.
         if (nIndex >= (uint)(*(int*)((nint)rgData + 4 + 4)))
         {
-            epy(-2147024809);
+            AtlThrow(-2147024809);
         }
 
-        return (ATL.ib.INSTRUCTION*)((int)(nIndex * 8) + (*(int*)((nint)rgData + 4)));
+        return (ATL.CAtlRegExp.INSTRUCTION*)((int)(nIndex * 8) + (*(int*)((nint)rgData + 4)));
     }
 
-    internal static unsafe int InvokeProgram(ATL.ic* _this, uint n)
+    internal static unsafe int InvokeProgram(ATL.CAtlREMatchContext* _this, uint n)
     {
         return InvokeProgram(_this, (void*)n);
     }
-    internal static unsafe ATL.ic.MatchGroup* GetMatchGroups(ATL.ih* f)
+    internal static unsafe ATL.CAtlREMatchContext.MatchGroup* GetMatchGroups(ATL.MatchGroupPtr* f)
     {    
-        return (ATL.ic.MatchGroup*)(*(int*)f);
+        return (ATL.CAtlREMatchContext.MatchGroup*)(*(int*)f);
     }
 
     /// <summary>
@@ -710,7 +710,7 @@ internal partial class Module1
     /// current grow-by. A new size of zero frees the buffer and zeroes both size and capacity.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool SetPointerArraySize(ATL.ii* f, uint nNewSize, int nGrowBy)
+    internal static unsafe bool SetPointerArraySize(ATL.PointerArray* f, uint nNewSize, int nGrowBy)
     {
         if (nGrowBy != -1)
         {
@@ -734,11 +734,11 @@ internal partial class Module1
         else if (nNewSize <= (uint)(*(int*)((nint)f + 8)))
         {
             currentSize = (uint)(*(int*)((nint)f + 4));
-            // Only slots past the old size are initialised by fgq. Shrinking just lowers the size
+            // Only slots past the old size are initialised by ConstructPointerElements. Shrinking just lowers the size
             // and leaves the buffer allocated.
             if (nNewSize > currentSize)
             {
-                fgq((int)(currentSize * 4) + *(int*)((nint)f + 0), (nNewSize - currentSize));
+                ConstructPointerElements((int)(currentSize * 4) + *(int*)((nint)f + 0), (nNewSize - currentSize));
             }
             (*(int*)((nint)f + 4)) = (int)nNewSize;
         }
@@ -753,7 +753,7 @@ internal partial class Module1
 
             currentSize = (uint)(*(int*)((nint)f + 4));
 
-            fgq((int)(currentSize * 4) + *(int*)((nint)f + 0), (nNewSize - currentSize));
+            ConstructPointerElements((int)(currentSize * 4) + *(int*)((nint)f + 0), (nNewSize - currentSize));
 
             (*(int*)((nint)f + 4)) = (int)nNewSize;
         }
@@ -761,7 +761,7 @@ internal partial class Module1
         return true;
     }
 
-    internal static unsafe void FreePointerArray(ATL.ii* f)
+    internal static unsafe void FreePointerArray(ATL.PointerArray* f)
     {
         uint vtoptr = (uint)(*(int*)((nint)f + 0));
         if (vtoptr != 0)
@@ -772,10 +772,10 @@ internal partial class Module1
 
 
     /// <summary>
-    /// Same rules as SetPointerArraySize for 8-byte elements, with fgs initialising the new tail.
+    /// Same rules as SetPointerArraySize for 8-byte elements, with ConstructInstructionElements initialising the new tail.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool SetInstructionArraySize(ATL.ij* f, uint nNewSize, int nGrowBy)
+    internal static unsafe bool SetInstructionArraySize(ATL.InstructionArray* f, uint nNewSize, int nGrowBy)
     {
         if (nGrowBy != -1)
         {
@@ -801,7 +801,7 @@ internal partial class Module1
             currentSize = (uint)(*(int*)((nint)f + 4));
             if (nNewSize > currentSize)
             {
-                fgs((int)(currentSize * 8) + *(int*)((nint)f + 0), (nNewSize - currentSize));
+                ConstructInstructionElements((int)(currentSize * 8) + *(int*)((nint)f + 0), (nNewSize - currentSize));
             }
             (*(int*)((nint)f + 4)) = (int)nNewSize;
         }
@@ -814,7 +814,7 @@ internal partial class Module1
 
             currentSize = (uint)(*(int*)((nint)f + 4));
 
-            fgs((int)(currentSize * 8) + *(int*)((nint)f + 0), (nNewSize - currentSize));
+            ConstructInstructionElements((int)(currentSize * 8) + *(int*)((nint)f + 0), (nNewSize - currentSize));
 
             (*(int*)((nint)f + 4)) = (int)nNewSize;
         }
@@ -825,17 +825,17 @@ internal partial class Module1
     /// <summary>
     /// Elements at or past the size at offset 4 are rejected even when capacity would hold them.
     /// </summary>
-    internal static unsafe ATL.ib.INSTRUCTION* GetInstructionElement(ATL.ij* f, uint iElement)
+    internal static unsafe ATL.CAtlRegExp.INSTRUCTION* GetInstructionElement(ATL.InstructionArray* f, uint iElement)
     {
         if (iElement >= (uint)(*(int*)((nint)f + 4)))
         {
-            epy(-2147024809);
+            AtlThrow(-2147024809);
         }
 
-        return (ATL.ib.INSTRUCTION*)((int)(iElement * 8) + *(int*)((nint)f + 0));
+        return (ATL.CAtlRegExp.INSTRUCTION*)((int)(iElement * 8) + *(int*)((nint)f + 0));
     }
 
-    internal static unsafe void FreeInstructionArray(ATL.ij* f)
+    internal static unsafe void FreeInstructionArray(ATL.InstructionArray* f)
     {
         uint vtoptr = (uint)(*(int*)((nint)f + 0));
         if (vtoptr != 0)
@@ -849,19 +849,19 @@ internal partial class Module1
     /// Elements are 28 bytes and are copied front to back, for destinations that start before the
     /// source. Returns the end of the destination range: dest + count*28.
     /// </summary>
-    internal static unsafe std.bb* CopyStorageForward(std.bb* _First, std.bb* _Last, std.bb* _Dest)
+    internal static unsafe std.WString* CopyStorageForward(std.WString* _First, std.WString* _Last, std.WString* _Dest)
     {
-        std.bb* _First_host2;
-        std.bb* _Next;
-        std.bb* result = (std.bb*)(((nint)_Last - (nint)_First) / 0x1C * 0x1C + (nint)_Dest);
+        std.WString* _First_host2;
+        std.WString* _Next;
+        std.WString* result = (std.WString*)(((nint)_Last - (nint)_First) / 0x1C * 0x1C + (nint)_Dest);
         _First_host2 = _First;
         if (_First != _Last)
         {
-            _Next = (std.bb*)((nint)_Dest - (nint)_First);
+            _Next = (std.WString*)((nint)_Dest - (nint)_First);
             do 
             {
-                frc((std.bb*)((nint)_Next + (nint)_First_host2), _First_host2);
-                _First_host2 = (std.bb*)((nint)_First_host2 + 0x1C);
+                WString_OperatorAssign((std.WString*)((nint)_Next + (nint)_First_host2), _First_host2);
+                _First_host2 = (std.WString*)((nint)_First_host2 + 0x1C);
             } while (_First_host2 != _Last);
         }
 
@@ -872,19 +872,19 @@ internal partial class Module1
     /// Copies 28-byte elements back to front, for destinations that start after the source. Returns
     /// the start of the destination range: dest - count*28.
     /// </summary>
-    internal static unsafe std.bb* CopyStorageBackward(std.bb* _First, std.bb* _Last, std.bb* _Dest)
+    internal static unsafe std.WString* CopyStorageBackward(std.WString* _First, std.WString* _Last, std.WString* _Dest)
     {
-        std.bb* _Next;
-        std.bb* _Offset;
-        std.bb* result = (std.bb*)((nint)_Dest - ((nint)_Last - (nint)_First) / 0x1C * 0x1C);
+        std.WString* _Next;
+        std.WString* _Offset;
+        std.WString* result = (std.WString*)((nint)_Dest - ((nint)_Last - (nint)_First) / 0x1C * 0x1C);
         _Next = _Last;
         if (_First != _Last)
         {
-            _Offset = (std.bb*)((nint)_Dest - (nint)_Last);
+            _Offset = (std.WString*)((nint)_Dest - (nint)_Last);
             do 
             {
-                _Next = (std.bb*)((nint)_Next - 0x1C);
-                fuy((std.bb*)((nint)_Offset + (nint)_Next), _Next);
+                _Next = (std.WString*)((nint)_Next - 0x1C);
+                WString_Assign((std.WString*)((nint)_Offset + (nint)_Next), _Next);
             } while (_Next != _First);
         }
 
@@ -896,7 +896,7 @@ internal partial class Module1
     /// slot.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool GrowPointerArray(ATL.ii* f, uint nNewSize)
+    internal static unsafe bool GrowPointerArray(ATL.PointerArray* f, uint nNewSize)
     {
         void** pOldData;
         uint nGrowBy;
@@ -986,9 +986,9 @@ internal partial class Module1
     /// Same growth policy as GrowPointerArray with 8-byte elements.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool GrowInstructionArray(ATL.ij* f, uint nNewSize)
+    internal static unsafe bool GrowInstructionArray(ATL.InstructionArray* f, uint nNewSize)
     {
-        ATL.ib.INSTRUCTION* pOldData;
+        ATL.CAtlRegExp.INSTRUCTION* pOldData;
         uint nGrowBy;
         uint nNewSize2;
         uint cb = (uint)(*(int*)((nint)f + 8));
@@ -1052,13 +1052,13 @@ internal partial class Module1
                 nNewSize2 = nNewSize;
             }
 
-            pOldData = (ATL.ib.INSTRUCTION*)calloc(nNewSize2, 8);
+            pOldData = (ATL.CAtlRegExp.INSTRUCTION*)calloc(nNewSize2, 8);
             if (pOldData == null)
             {
                 return false;
             }
 
-            MoveInstructionElements(pOldData, (ATL.ib.INSTRUCTION*)(*(int*)((nint)f + 0)), (uint)(*(int*)((nint)f + 4)));
+            MoveInstructionElements(pOldData, (ATL.CAtlRegExp.INSTRUCTION*)(*(int*)((nint)f + 0)), (uint)(*(int*)((nint)f + 4)));
             free((uint)(*(int*)((nint)f + 0)));
             (*(int*)((nint)f + 0)) = (int)pOldData;
             (*(int*)((nint)f + 8)) = (int)nNewSize2;
@@ -1093,12 +1093,12 @@ internal partial class Module1
         }
     }
     /// <summary>
-    /// A null slot constructs nothing. If fra throws, the finally block releases the slot through
+    /// A null slot constructs nothing. If WString_CopyConstruct throws, the finally block releases the slot through
     /// the placement delete.
     /// </summary>
-    internal static unsafe void ConstructStorage(std.gb* f, std.bb* _Ptr, std.bb* _Val)
+    internal static unsafe void ConstructStorage(std.WStringAllocator* f, std.WString* _Ptr, std.WString* _Val)
     {
-        std.bb* _Ptr_cache;
+        std.WString* _Ptr_cache;
         void* pPlace = (void*)_Ptr;
         _Ptr_cache = _Ptr;
         bool flag = false;
@@ -1110,7 +1110,7 @@ internal partial class Module1
                 return;
             }
 
-            fra(_Ptr, _Val);
+            WString_CopyConstruct(_Ptr, _Val);
 
             flag = true;
         }
@@ -1125,7 +1125,7 @@ internal partial class Module1
     /// <summary>
     /// Same as MovePointerElements for 8-byte elements.
     /// </summary>
-    internal static unsafe void MoveInstructionElements(ATL.ib.INSTRUCTION* pDest, ATL.ib.INSTRUCTION* pSrc, uint nElements)
+    internal static unsafe void MoveInstructionElements(ATL.CAtlRegExp.INSTRUCTION* pDest, ATL.CAtlRegExp.INSTRUCTION* pSrc, uint nElements)
     {
         uint cb = nElements * 8;
         switch (memmove_s((void*)pDest, cb, (void*)pSrc, cb))
@@ -1150,7 +1150,7 @@ internal partial class Module1
 
     internal static unsafe AFX_MSGMAP* GetMessageMap(CSplitterControl* f)
     {
-        return fhd();
+        return CSplitterControl_GetThisMessageMap();
     }
 
     internal static unsafe void OnSize(CSplitterControl* f, uint nType, int cx, int cy)
@@ -1160,7 +1160,7 @@ internal partial class Module1
     internal static unsafe int OnSetCursor(CSplitterControl* f, CWnd* pWnd, uint nHitTest, uint message)
     {
         // Over the client area (HTCLIENT) the handle at offset 108 is shown. Returning nonzero
-        // stops Windows from restoring the default cursor; other hit tests fall through to fpu.
+        // stops Windows from restoring the default cursor; other hit tests fall through to CWnd_Default.
         if (nHitTest == 1)
         {
             SetCursor((*(int*)((nint)f + 108)));
@@ -1168,7 +1168,7 @@ internal partial class Module1
         }
         else
         {
-            return fpu((CWnd*)f);
+            return CWnd_Default((CWnd*)f);
         }
     }
 

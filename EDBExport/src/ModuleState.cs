@@ -38,14 +38,14 @@ internal partial class Module1
         block = null;
     }
 
-    internal static unsafe AFX_MSGMAP* duu() => MessageMap(ref browsefileMap);
-    internal static unsafe AFX_MSGMAP* dwg() => MessageMap(ref folderTreeMap);
-    internal static unsafe AFX_MSGMAP* efv() => MessageMap(ref aboutMap);
-    internal static unsafe AFX_MSGMAP* egc() => MessageMap(ref exportDlgMap);
-    internal static unsafe AFX_MSGMAP* fhd() => MessageMap(ref splitterMap);
+    internal static unsafe AFX_MSGMAP* browsefile_GetThisMessageMap() => MessageMap(ref browsefileMap);
+    internal static unsafe AFX_MSGMAP* CFolderTreeCtrl1_GetThisMessageMap() => MessageMap(ref folderTreeMap);
+    internal static unsafe AFX_MSGMAP* CAboutDlg_GetThisMessageMap() => MessageMap(ref aboutMap);
+    internal static unsafe AFX_MSGMAP* CEDBExportDlg_GetThisMessageMap() => MessageMap(ref exportDlgMap);
+    internal static unsafe AFX_MSGMAP* CSplitterControl_GetThisMessageMap() => MessageMap(ref splitterMap);
 
     // A CRuntimeClass: class name, object size, schema 0xFFFF, then the creation and base class links.
-    internal static unsafe CRuntimeClass* foz()
+    internal static unsafe CRuntimeClass* browsefile_GetThisClass()
     {
         if (browsefileClass == null)
         {
@@ -58,33 +58,33 @@ internal partial class Module1
         return browsefileClass;
     }
 
-    internal static unsafe void dzx() => Release(ref browsefileMap);
-    internal static unsafe void eal() => Release(ref folderTreeMap);
-    internal static unsafe void ean() => Release(ref aboutMap);
-    internal static unsafe void eap() => Release(ref exportDlgMap);
-    internal static unsafe void fcs() => Release(ref splitterMap);
-    internal static unsafe void fcu() => Release(ref browsefileClass);
+    internal static unsafe void ReleaseBrowseFileMessageMap() => Release(ref browsefileMap);
+    internal static unsafe void ReleaseFolderTreeMessageMap() => Release(ref folderTreeMap);
+    internal static unsafe void ReleaseAboutDlgMessageMap() => Release(ref aboutMap);
+    internal static unsafe void ReleaseExportDlgMessageMap() => Release(ref exportDlgMap);
+    internal static unsafe void ReleaseSplitterMessageMap() => Release(ref splitterMap);
+    internal static unsafe void ReleaseBrowseFileRuntimeClass() => Release(ref browsefileClass);
 
     /// <summary>
     /// Checks one tree item, the counterpart of UncheckItem: state image 1 becomes image 2 and the
     /// item is shown in bold.
     /// </summary>
-    internal static unsafe void dwr(CFolderTreeCtrl1* tree, _TREEITEM* hItem)
+    internal static unsafe void CheckItem(CFolderTreeCtrl1* tree, _TREEITEM* hItem)
     {
-        uint state = fpm((CTreeCtrl*)tree, hItem, uint.MaxValue) & 0xFFFFEFFFu | 0x2000u;
-        fpl((CTreeCtrl*)tree, hItem, 8u, null, 0, 0, state, uint.MaxValue, 0);
-        fpl((CTreeCtrl*)tree, hItem, 8u, null, 0, 0, 16u, 16u, 0);
+        uint state = CTreeCtrl_GetItemState((CTreeCtrl*)tree, hItem, uint.MaxValue) & 0xFFFFEFFFu | 0x2000u;
+        CTreeCtrl_SetItem((CTreeCtrl*)tree, hItem, 8u, null, 0, 0, state, uint.MaxValue, 0);
+        CTreeCtrl_SetItem((CTreeCtrl*)tree, hItem, 8u, null, 0, 0, 16u, 16u, 0);
     }
 
     /// <summary>
     /// Swaps the strings at index and index + 1 of the sort array when they are out of order, and
     /// returns 1 when it swapped.
     /// </summary>
-    internal static unsafe int efm(CSortStringArray* array, int index)
+    internal static unsafe int CompareAndSwap(CSortStringArray* array, int index)
     {
-        ATL.ak* first = GetStringAt((CStringArray*)array, index);
-        ATL.ak* second = GetStringAt((CStringArray*)array, index + 1);
-        if (fns(first, *(char**)second) <= 0)
+        ATL.CStringT* first = GetStringAt((CStringArray*)array, index);
+        ATL.CStringT* second = GetStringAt((CStringArray*)array, index + 1);
+        if (CStringT_Compare(first, *(char**)second) <= 0)
         {
             return 0;
         }

@@ -19,11 +19,11 @@ namespace EDBExport.Tests
         public void IntArraysAndArgumentsRoundTrip()
         {
             byte* buffer = Memory.Block(256);
-            gk* numbers = (gk*)Memory.Block(20);
-            Module1.epd(numbers, 3, -1);
+            IntArray* numbers = (IntArray*)Memory.Block(20);
+            Module1.IntArray_SetSize(numbers, 3, -1);
             int* data = *(int**)((byte*)numbers + 4);
             data[0] = 5; data[1] = -6; data[2] = 7;
-            be* arguments = (be*)Memory.Block(20);
+            ArgumentArray* arguments = (ArgumentArray*)Memory.Block(20);
             byte* argument = Memory.Block(16);
             argument[4] = 1;
             *(int*)(argument + 8) = *(int*)Memory.CString("/s");
@@ -32,7 +32,7 @@ namespace EDBExport.Tests
             Assert.Equal(2, *(int*)((byte*)arguments + 8));
             byte* stored = *(byte**)((byte*)arguments + 4) + 16;
             Assert.Equal(1, stored[4]);
-            Assert.Equal("value", Memory.Read((ATL.ak*)(stored + 12)));
+            Assert.Equal("value", Memory.Read((ATL.CStringT*)(stored + 12)));
             Assert.Throws<ArgumentException>(() => Module1.SetArgumentAtGrow(arguments, -1, (CPath.CArgument*)argument));
 
             CArchive* store = Archive(buffer, 256, false);
@@ -45,8 +45,8 @@ namespace EDBExport.Tests
             Assert.Equal(2 + 12 + 2 + 32 + 8 + 4 + 4, written);
 
             CArchive* load = Archive(buffer, written, true);
-            gk* loadedNumbers = (gk*)Memory.Block(20);
-            be* loadedArguments = (be*)Memory.Block(20);
+            IntArray* loadedNumbers = (IntArray*)Memory.Block(20);
+            ArgumentArray* loadedArguments = (ArgumentArray*)Memory.Block(20);
             Module1.SerializeIntArray(loadedNumbers, load);
             Module1.SerializeArgumentArray(loadedArguments, load);
             uint* pair = (uint*)Memory.Block(8);

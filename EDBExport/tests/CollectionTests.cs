@@ -47,23 +47,23 @@ namespace EDBExport.Tests
         public void VectorsCopyMoveAndClearTheirStrings()
         {
             byte* words = Vector(true, "alpha", "a longer wide string", "gamma");
-            std.fw* vector = (std.fw*)words;
-            Assert.Equal(3u, Module1.GetBbVectorCount(vector));
-            std.bb* first = Module1.GetBbVectorElement(vector, 0);
-            Assert.Equal("a longer wide string", Memory.ReadStd((byte*)Module1.GetBbVectorElement(vector, 1), true));
-            Assert.Throws<ArgumentException>(() => Module1.GetBbVectorElement(vector, 3));
+            std.WStringVector* vector = (std.WStringVector*)words;
+            Assert.Equal(3u, Module1.GetWStringVectorCount(vector));
+            std.WString* first = Module1.GetWStringVectorElement(vector, 0);
+            Assert.Equal("a longer wide string", Memory.ReadStd((byte*)Module1.GetWStringVectorElement(vector, 1), true));
+            Assert.Throws<ArgumentException>(() => Module1.GetWStringVectorElement(vector, 3));
 
-            std.bb* copy = (std.bb*)Memory.Block(28 * 3);
-            Assert.True(Module1.CopyStorageForward(first, (std.bb*)((byte*)first + 56), copy) == (std.bb*)((byte*)copy + 56));
-            Module1.ConstructStorage(null, (std.bb*)((byte*)copy + 56), (std.bb*)((byte*)first + 56));
+            std.WString* copy = (std.WString*)Memory.Block(28 * 3);
+            Assert.True(Module1.CopyStorageForward(first, (std.WString*)((byte*)first + 56), copy) == (std.WString*)((byte*)copy + 56));
+            Module1.ConstructStorage(null, (std.WString*)((byte*)copy + 56), (std.WString*)((byte*)first + 56));
             Assert.Equal("gamma", Memory.ReadStd((byte*)copy + 56, true));
-            Assert.True(Module1.CopyStorageBackward(copy, (std.bb*)((byte*)copy + 56), (std.bb*)((byte*)copy + 84)) == (std.bb*)((byte*)copy + 28));
+            Assert.True(Module1.CopyStorageBackward(copy, (std.WString*)((byte*)copy + 56), (std.WString*)((byte*)copy + 84)) == (std.WString*)((byte*)copy + 28));
             Assert.Equal("alpha", Memory.ReadStd((byte*)copy + 28, true));
             Assert.Equal("a longer wide string", Memory.ReadStd((byte*)copy + 56, true));
-            Module1.DestroyBbRange(vector, copy, (std.bb*)((byte*)copy + 84));
+            Module1.DestroyWStringRange(vector, copy, (std.WString*)((byte*)copy + 84));
             Assert.Equal(0, *(int*)((byte*)copy + 76));
 
-            std.ig* begin = (std.ig*)Memory.Block(8), end = (std.ig*)Memory.Block(8);
+            std.WStringVectorIterator* begin = (std.WStringVectorIterator*)Memory.Block(8), end = (std.WStringVectorIterator*)Memory.Block(8);
             *(int*)words = 1;
             Module1.GetRangeBegin(vector, begin);
             Module1.GetRangeEnd(vector, end);
@@ -71,21 +71,21 @@ namespace EDBExport.Tests
             Assert.True(Module1.IteratorNotEqual((std.ia*)begin, (std.ia*)end));
             *(int*)end = 2;
             Assert.Throws<ArgumentException>(() => Module1.IteratorNotEqual((std.ia*)begin, (std.ia*)end));
-            Module1.ClearBbVector(vector);
-            Assert.Equal(0u, Module1.GetBbVectorCount(vector));
+            Module1.ClearWStringVector(vector);
+            Assert.Equal(0u, Module1.GetWStringVectorCount(vector));
 
             byte* names = Vector(false, "one", "two", "three", "");
-            std.az* azFirst = (std.az*)*(int*)(names + 12);
-            Assert.True(Module1.MoveAzRangeBackward(azFirst, (std.az*)((byte*)azFirst + 56), (std.az*)((byte*)azFirst + 84)) == (std.az*)((byte*)azFirst + 28));
+            std.String* azFirst = (std.String*)*(int*)(names + 12);
+            Assert.True(Module1.MoveStringRangeBackward(azFirst, (std.String*)((byte*)azFirst + 56), (std.String*)((byte*)azFirst + 84)) == (std.String*)((byte*)azFirst + 28));
             Assert.Equal("two", Memory.ReadStd((byte*)azFirst + 56, false));
-            std.az* made = (std.az*)Memory.Block(28);
-            Module1.ConstructAz(null, made, azFirst);
+            std.String* made = (std.String*)Memory.Block(28);
+            Module1.ConstructString(null, made, azFirst);
             Assert.Equal("one", Memory.ReadStd((byte*)made, false));
-            Module1.DestroyAzRange((std.fu*)names, made, (std.az*)((byte*)made + 28));
-            Module1.ClearAzVector((std.fu*)names);
+            Module1.DestroyStringRange((std.StringVector*)names, made, (std.String*)((byte*)made + 28));
+            Module1.ClearStringVector((std.StringVector*)names);
             Assert.Equal(0, *(int*)(names + 12));
-            Module1.DeallocateNode((std.fz*)null, (std.az*)Module1.malloc(28), 1);
-            Module1.DeallocateNode((std.gb*)null, (std.bb*)Module1.malloc(28), 1);
+            Module1.DeallocateNode((std.StringAllocator*)null, (std.String*)Module1.malloc(28), 1);
+            Module1.DeallocateNode((std.WStringAllocator*)null, (std.WString*)Module1.malloc(28), 1);
             Module1.DeallocateNode((std.gg*)null, (std.ge._Node*)Module1.malloc(28), 1);
             foreach (int i in new[] { 0, 1, 2, 3 })
             {
@@ -104,19 +104,19 @@ namespace EDBExport.Tests
             // A CList: head at 4, tail at 8, count at 12, free list at 16, block chain at 20; a node is
             // next, previous, then the data at 8.
             byte* list = Memory.Block(28);
-            Assert.Equal(1, Module1.IsListEmpty((gi*)list));
+            Assert.Equal(1, Module1.IsListEmpty((IntList*)list));
             int* block = (int*)Module1.calloc(1, 4 + 2 * 12);
             int* first = block + 1, second = block + 4;
             first[0] = (int)second; first[2] = 11; second[2] = 22;
             *(int**)(list + 4) = first; *(int**)(list + 8) = second; *(int*)(list + 12) = 2; *(int**)(list + 20) = block;
-            Assert.Equal(0, Module1.IsListEmpty((gi*)list));
-            __POSITION* position = Module1.GetListHeadPosition((gi*)list);
-            Assert.Equal(11, *Module1.GetListNext((gi*)list, &position));
-            Assert.Equal(22, *Module1.GetListNext((gi*)list, &position));
+            Assert.Equal(0, Module1.IsListEmpty((IntList*)list));
+            __POSITION* position = Module1.GetListHeadPosition((IntList*)list);
+            Assert.Equal(11, *Module1.GetListNext((IntList*)list, &position));
+            Assert.Equal(22, *Module1.GetListNext((IntList*)list, &position));
             Assert.True(position == null);
-            Module1.FreeListNode((gi*)list, (gi.CNode*)second);
+            Module1.FreeListNode((IntList*)list, (IntList.CNode*)second);
             Assert.True(*(int**)(list + 16) == second && *(int*)(list + 12) == 1);
-            Module1.FreeListNode((gi*)list, (gi.CNode*)first);
+            Module1.FreeListNode((IntList*)list, (IntList.CNode*)first);
             Assert.True(*(int*)(list + 4) == 0 && *(int*)(list + 20) == 0 && *(int*)(list + 16) == 0);
 
             byte* strings = Memory.Block(28);
@@ -124,7 +124,7 @@ namespace EDBExport.Tests
             stringBlock[3] = (int)Memory.CString("x") ;
             *(int*)(stringBlock + 3) = *(int*)stringBlock[3];
             *(int**)(strings + 4) = stringBlock + 1; *(int*)(strings + 12) = 1; *(int**)(strings + 20) = stringBlock;
-            Module1.RemoveAllStrings((gj*)strings);
+            Module1.RemoveAllStrings((StringList*)strings);
             Assert.True(*(int*)(strings + 4) == 0 && *(int*)(strings + 12) == 0 && *(int*)(strings + 20) == 0);
         }
 

@@ -34,14 +34,14 @@ namespace EDBExport.Tests
         [Fact]
         public void HandleHoldersKeepTheirTargets()
         {
-            bc* records = (bc*)Memory.Block(4);
+            RecordsHandle* records = (RecordsHandle*)Memory.Block(4);
             *(IntPtr*)records = GCHandle.ToIntPtr(GCHandle.Alloc(null));
             var target = new BRIRETOCommonLibrary.kdsfbjkdgfgdbfdRecs2013();
             Assert.True(Module1.SetRecordsHandleTarget(records, target) == records);
             Assert.Same(target, Module1.GetRecordsHandleTarget(records));
             Module1.ReleaseHandle(records);
             Assert.Equal(0, *(int*)records);
-            bd* tree = (bd*)Memory.Block(4);
+            FolderTreeHandle* tree = (FolderTreeHandle*)Memory.Block(4);
             *(IntPtr*)tree = GCHandle.ToIntPtr(GCHandle.Alloc(null));
             var folders = new BRIRETOCommonLibrary.ExMailBoxFolderTreeClass();
             Module1.SetFolderTreeHandleTarget(tree, folders);

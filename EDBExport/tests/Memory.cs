@@ -20,14 +20,14 @@ namespace EDBExport.Tests
 
         public static char* Text(string text) => (char*)Marshal.StringToHGlobalUni(text);
 
-        public static ATL.ak* CString(string text)
+        public static ATL.CStringT* CString(string text)
         {
-            ATL.ak* str = (ATL.ak*)Block(4);
+            ATL.CStringT* str = (ATL.CStringT*)Block(4);
             *(char**)str = Text(text);
             return str;
         }
 
-        public static string Read(ATL.ak* str) => new string(*(char**)str);
+        public static string Read(ATL.CStringT* str) => new string(*(char**)str);
 
         public static byte* Utf8(string text) => (byte*)Marshal.StringToHGlobalAnsi(text);
 

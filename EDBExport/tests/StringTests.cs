@@ -67,7 +67,7 @@ namespace EDBExport.Tests
         [Fact]
         public void ComparesMeasuresAndSearchesStrings()
         {
-            ATL.ak* inbox = Memory.CString("Inbox");
+            ATL.CStringT* inbox = Memory.CString("Inbox");
             Assert.True(Module1.StringEquals(inbox, Memory.Text("Inbox")));
             Assert.True(Module1.StringNotEquals(inbox, Memory.Text("inbox")));
             Assert.True(Module1.StringsEqual(inbox, Memory.CString("Inbox")));
@@ -98,7 +98,7 @@ namespace EDBExport.Tests
             Assert.False(File.Exists(file));
             Assert.Equal(0, Module1.DeleteFile(Memory.Text(file)));
 
-            ATL.fv* converter = (ATL.fv*)Memory.Block(132);
+            ATL.CW2AEX* converter = (ATL.CW2AEX*)Memory.Block(132);
             Module1.ConstructAnsiString(converter, Memory.Text("abc"));
             Assert.True(*(byte**)converter == (byte*)converter + 4);
             Assert.Equal("abc", new string(Module1.GetAnsiString(converter)));

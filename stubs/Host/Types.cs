@@ -28,42 +28,42 @@ internal struct tagNMHDR { }
 internal struct tagLVITEMW { }
 internal struct _editstream { }
 internal struct tagVARIANT { }
-internal struct be { }
-internal struct gk { }
+internal struct ArgumentArray { }
+internal struct IntArray { }
 internal struct CPath { internal struct CArgument { } }
-internal struct gi { internal struct CNode { } }
-internal struct gj { internal struct CNode { } }
-internal struct bc { }
-internal struct bd { }
+internal struct IntList { internal struct CNode { } }
+internal struct StringList { internal struct CNode { } }
+internal struct RecordsHandle { }
+internal struct FolderTreeHandle { }
 
 namespace ATL
 {
-    internal struct ak { }
-    internal struct ba { }
-    internal struct fv { }
-    internal struct ib { internal struct INSTRUCTION { } }
-    internal struct ic { internal struct MatchGroup { } }
-    internal struct ie { }
-    internal struct ih { }
-    internal struct ii { }
-    internal struct ij { }
+    internal struct CStringT { }
+    internal struct CSimpleStringT { }
+    internal struct CW2AEX { }
+    internal struct CAtlRegExp { internal struct INSTRUCTION { } }
+    internal struct CAtlREMatchContext { internal struct MatchGroup { } }
+    internal struct CheckpointPtr { }
+    internal struct MatchGroupPtr { }
+    internal struct PointerArray { }
+    internal struct InstructionArray { }
 }
 
 namespace std
 {
-    internal struct az { }
-    internal struct bb { }
-    internal struct fu { }
-    internal struct fw { }
+    internal struct String { }
+    internal struct WString { }
+    internal struct StringVector { }
+    internal struct WStringVector { }
     internal struct fy { }
-    internal struct fz { }
+    internal struct StringAllocator { }
     internal struct ga { }
-    internal struct gb { }
+    internal struct WStringAllocator { }
     internal struct gc { }
     internal struct gd { }
     internal struct ge { internal struct _Node { } }
     internal struct gg { }
     internal struct ia { }
-    internal struct ig { }
+    internal struct WStringVectorIterator { }
     internal struct logic_error { }
 }

@@ -89,7 +89,7 @@ internal partial class Module1
     internal static void AfxThrowInvalidArgException() => throw new ArgumentException();
     internal static void AfxThrowOleException(int hr) => throw new COMException("OLE error", hr);
     internal static void AfxThrowArchiveException(int cause, int fileName) => throw new CArchiveException(cause);
-    internal static void epy(int hr) => throw new COMException("ATL error", hr);
+    internal static void AtlThrow(int hr) => throw new COMException("ATL error", hr);
 
     internal static unsafe int _atexit_m(delegate*<void> cleanup)
     {
@@ -148,7 +148,7 @@ internal partial class Module1
         return 0;
     }
 
-    internal static unsafe char* fwh(char* s, char c)
+    internal static unsafe char* crt_wcsrchr(char* s, char c)
     {
         char* found = null;
         for (; ; s++)
@@ -158,7 +158,7 @@ internal partial class Module1
         }
     }
 
-    internal static unsafe char* fwi(char* s, char* sub)
+    internal static unsafe char* crt_wcsstr(char* s, char* sub)
     {
         int n = lstrlenW(sub);
         for (; ; s++)
