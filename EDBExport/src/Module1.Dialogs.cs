@@ -14,8 +14,7 @@ internal partial class Module1
         *(int*)((byte*)encoder + 4) = 0;
         *(int*)((byte*)encoder + 8) = 0;
         *(int*)((byte*)encoder + 12) = 0;
-        aoBase64Encoder* result = encoder;
-        return result;
+        return encoder;
     }
 
     /// <summary>
@@ -183,10 +182,9 @@ internal partial class Module1
             {
                 boldState = 16;
             }
-            int state = boldState;
             // Mask 8 is TVIF_STATE and the state mask 16 limits the change to the bold bit, so the
             // check image and the other state bits are left alone.
-            CTreeCtrl_SetItem((CTreeCtrl*)tree, parent, 8u, null, 0, 0, (uint)state, 16u, 0);
+            CTreeCtrl_SetItem((CTreeCtrl*)tree, parent, 8u, null, 0, 0, (uint)boldState, 16u, 0);
         }
     }
 

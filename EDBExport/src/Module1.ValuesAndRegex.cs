@@ -592,10 +592,10 @@ internal partial class Module1
 
     internal static unsafe void FreeInstructionData(ATL.CAtlRegExp* rgData)
     {
-        uint vtoptr = (uint)(*(int*)((nint)rgData + 4));
-        if (vtoptr != 0)
+        uint buffer = (uint)(*(int*)((nint)rgData + 4));
+        if (buffer != 0)
         {
-            free(vtoptr);
+            free(buffer);
         }
     }
 
@@ -654,8 +654,8 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool IteratorNotEqual(std.ia* f, std.ia* _Right)
     {
-        uint vtoptr = (uint)(*(int*)f);
-        if (vtoptr == 0 || (int)vtoptr != (*(int*)_Right))
+        uint owner = (uint)(*(int*)f);
+        if (owner == 0 || (int)owner != (*(int*)_Right))
         {
             _invalid_parameter_noinfo();
         }
@@ -669,10 +669,10 @@ internal partial class Module1
     /// </summary>
     internal static unsafe void ResetInstructionArray(ATL.CAtlRegExp* rgData)
     {
-        uint vtoptr = (uint)(*(int*)((nint)rgData + 4));
-        if (vtoptr != 0)
+        uint buffer = (uint)(*(int*)((nint)rgData + 4));
+        if (buffer != 0)
         {
-            free(vtoptr);
+            free(buffer);
             *(int*)((nint)rgData + 4) = 0;
         }
 
@@ -720,10 +720,10 @@ internal partial class Module1
         uint currentSize;
         if (nNewSize == 0)
         {
-            uint vtoptr = (uint)(*(int*)((nint)f + 0));
-            if (vtoptr != 0)
+            uint buffer = (uint)(*(int*)((nint)f + 0));
+            if (buffer != 0)
             {
-                free(vtoptr);
+                free(buffer);
                 (*(int*)f) = 0;
             }
 
@@ -763,10 +763,10 @@ internal partial class Module1
 
     internal static unsafe void FreePointerArray(ATL.PointerArray* f)
     {
-        uint vtoptr = (uint)(*(int*)((nint)f + 0));
-        if (vtoptr != 0)
+        uint buffer = (uint)(*(int*)((nint)f + 0));
+        if (buffer != 0)
         {
-            free(vtoptr);
+            free(buffer);
         }
     }
 
@@ -785,10 +785,10 @@ internal partial class Module1
         uint currentSize;
         if (nNewSize == 0)
         {
-            uint vtoptr = (uint)(*(int*)((nint)f + 0));
-            if (vtoptr != 0)
+            uint buffer = (uint)(*(int*)((nint)f + 0));
+            if (buffer != 0)
             {
-                free(vtoptr);
+                free(buffer);
                 (*(int*)f) = 0;
             }
 
@@ -837,10 +837,10 @@ internal partial class Module1
 
     internal static unsafe void FreeInstructionArray(ATL.InstructionArray* f)
     {
-        uint vtoptr = (uint)(*(int*)((nint)f + 0));
-        if (vtoptr != 0)
+        uint buffer = (uint)(*(int*)((nint)f + 0));
+        if (buffer != 0)
         {
-            free(vtoptr);
+            free(buffer);
         }
 
     }
@@ -851,18 +851,18 @@ internal partial class Module1
     /// </summary>
     internal static unsafe std.WString* CopyStorageForward(std.WString* _First, std.WString* _Last, std.WString* _Dest)
     {
-        std.WString* _First_host2;
+        std.WString* current;
         std.WString* _Next;
         std.WString* result = (std.WString*)(((nint)_Last - (nint)_First) / 0x1C * 0x1C + (nint)_Dest);
-        _First_host2 = _First;
+        current = _First;
         if (_First != _Last)
         {
             _Next = (std.WString*)((nint)_Dest - (nint)_First);
             do 
             {
-                WString_OperatorAssign((std.WString*)((nint)_Next + (nint)_First_host2), _First_host2);
-                _First_host2 = (std.WString*)((nint)_First_host2 + 0x1C);
-            } while (_First_host2 != _Last);
+                WString_OperatorAssign((std.WString*)((nint)_Next + (nint)current), current);
+                current = (std.WString*)((nint)current + 0x1C);
+            } while (current != _Last);
         }
 
         return result;
@@ -911,15 +911,15 @@ internal partial class Module1
         // the null check, so failure leaves a zero buffer with capacity unchanged.
         if ((*(int*)((nint)f + 0)) == 0)
         {
-            uint vtoptr_host = (uint)(*(int*)((nint)f + 12));
+            uint growBy = (uint)(*(int*)((nint)f + 12));
             uint num;
-            if (vtoptr_host <= nNewSize)
+            if (growBy <= nNewSize)
             {
                 num = nNewSize;
             }
             else
             {
-                num = vtoptr_host;
+                num = growBy;
             }
             void* pNewData = calloc(num, 4);
             (*(int*)((nint)f + 0)) = (int)pNewData;
@@ -937,22 +937,22 @@ internal partial class Module1
             // size 100, capacity 100, target 101 gives 100>>3 = 12, so capacity becomes 112.
             if (nGrowBy == 0)
             {
-                uint vtoptr_host3 = (uint)(*(int*)((nint)f + 4)) >> 3;
+                uint eighth = (uint)(*(int*)((nint)f + 4)) >> 3;
                 uint num2;
-                if (vtoptr_host3 < 4)
+                if (eighth < 4)
                 {
                     num2 = 4;
                 }
                 else
                 {
                     int num3;
-                    if (vtoptr_host3 > 1024)
+                    if (eighth > 1024)
                     {
                         num3 = 1024;
                     }
                     else
                     {
-                        num3 = (int)vtoptr_host3;
+                        num3 = (int)eighth;
                     }
                     num2 = (uint)num3;
                 }
@@ -999,15 +999,15 @@ internal partial class Module1
 
         if ((*(int*)((nint)f + 0)) == 0)
         {
-            uint vtoptr_host = (uint)(*(int*)((nint)f + 12));
+            uint growBy = (uint)(*(int*)((nint)f + 12));
             uint num;
-            if (vtoptr_host <= nNewSize)
+            if (growBy <= nNewSize)
             {
                 num = nNewSize;
             }
             else
             {
-                num = vtoptr_host;
+                num = growBy;
             }
             void* pNewData = calloc(num, 8);
             (*(int*)((nint)f + 0)) = (int)pNewData;
@@ -1023,22 +1023,22 @@ internal partial class Module1
             nGrowBy = (uint)(*(int*)((nint)f + 12));
             if (nGrowBy == 0)
             {
-                uint vtoptr_host3 = (uint)(*(int*)((nint)f + 4)) >> 3;
+                uint eighth = (uint)(*(int*)((nint)f + 4)) >> 3;
                 uint num2;
-                if (vtoptr_host3 < 4)
+                if (eighth < 4)
                 {
                     num2 = 4;
                 }
                 else
                 {
                     int num3;
-                    if (vtoptr_host3 > 1024)
+                    if (eighth > 1024)
                     {
                         num3 = 1024;
                     }
                     else
                     {
-                        num3 = (int)vtoptr_host3;
+                        num3 = (int)eighth;
                     }
                     num2 = (uint)num3;
                 }
